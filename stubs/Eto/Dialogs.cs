@@ -1,0 +1,28 @@
+// Stand-in for Eto.Forms' windows and dialogs: headless, ShowModal raises the load events and
+// returns the result Close set (default when none was).
+namespace Eto.Forms;
+
+public class Window : Panel
+{
+    public string Title { get; set; }
+    public bool Resizable { get; set; } = true;
+}
+
+public class Dialog : Window
+{
+    public Button DefaultButton { get; set; }
+    public Button AbortButton { get; set; }
+}
+
+public class Dialog<T> : Dialog
+{
+    T _result;
+
+    public void Close(T result) { _result = result; }
+
+    public T ShowModal(Control owner)
+    {
+        TriggerLoad();
+        return _result;
+    }
+}
