@@ -28,7 +28,7 @@ public sealed class Engine
         bond = Bonds.Get(S);
         J = S.HeadJoint; M = S.Module; Q = M / 2;
         Lf = S.L; Hs = M - J;
-        Wb = S.Bond == BondKind.Pallets ? S.W : Hs;
+        Wb = WallSettings.IsStretcherOnly(S.Bond) ? S.W : Hs;
         T = S.ThicknessMm;
         bandsFromRef = S.Edge == EdgeKind.Outer;
         minPiece = Math.Min(Math.Max(0.18 * Lf, 30), Q - J - 1);
