@@ -57,8 +57,8 @@ public static class Report
         lines.Add(string.Format(Loc.T("{0} x {1} m, {2} x {3} modules ({4} x {5} m), depth {6} m, {7}, supports: {8}",
             "{0} x {1} m, {2} x {3} Module ({4} x {5} m), Höhe {6} m, {7}, Auflager: {8}"),
             Loc.F(t.Lx, 2), Loc.F(t.Ly, 2), t.Nx, t.Ny, Loc.F(t.Lx / t.Nx, 2), Loc.F(t.Ly / t.Ny, 2), Loc.F(t.Depth, 2),
-            s.SpaceType == SpaceTrussType.OffsetGrid ? Loc.T("offset (pyramids)", "versetzt (Pyramiden)") : Loc.T("orthogonal grid", "orthogonaler Rost"),
-            s.SpaceSupport == SpaceSupport.AllEdges ? Loc.T("all edge nodes", "alle Randknoten") : Loc.T("4 corners", "4 Ecken")));
+            s.SpaceType == SpaceType.Offset ? Loc.T("offset (pyramids)", "versetzt (Pyramiden)") : Loc.T("orthogonal grid", "orthogonaler Rost"),
+            s.SpaceSupport == SpaceSupport.Edges ? Loc.T("all edge nodes", "alle Randknoten") : Loc.T("4 corners", "4 Ecken")));
         lines.Add(string.Format(Loc.T("Steel {0}, CHS tubes with ball nodes. Loads g = {1}, q = {2} kN/m² → q_d = {3} kN/m², total {4} kN",
             "Stahl {0}, Rundrohre mit Kugelknoten. Lasten g = {1}, q = {2} kN/m² → q_d = {3} kN/m², gesamt {4} kN"),
             SteelMat.Name(s.SteelGrade), Loc.F(s.Gk, 2), Loc.F(s.Qk, 2), Loc.F(r.QdLine, 2), Loc.F(r.RA, 0)));

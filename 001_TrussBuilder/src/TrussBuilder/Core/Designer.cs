@@ -38,7 +38,7 @@ public static class Designer
         {
             libre[m.Id] = m.Length;
             bool chord = m.Group is MemberGroup.TopChord or MemberGroup.BottomChord;
-            lpan[m.Id] = chord ? m.Length * ((s.Bracing == BracingKind.Full) ? 1d : 2d) : (m.LOut > 0 ? m.LOut : m.Length);
+            lpan[m.Id] = chord ? m.Length * ((s.Bracing == LateralBracing.EveryNode) ? 1d : 2d) : (m.LOut > 0 ? m.LOut : m.Length);
         }
 
         // Tension-only rods

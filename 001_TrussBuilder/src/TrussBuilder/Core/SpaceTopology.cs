@@ -68,8 +68,8 @@ namespace TrussBuilder.Core
             };
 
             bool refTop = s.RectIsTop;
-            var rectG = refTop ? MemberGroup.Top : MemberGroup.Bottom;      // rectangular grid
-            var otherG = refTop ? MemberGroup.Bottom : MemberGroup.Top;     // the opposite layer (straight branches)
+            var rectG = refTop ? MemberGroup.TopChord : MemberGroup.BottomChord;      // rectangular grid
+            var otherG = refTop ? MemberGroup.BottomChord : MemberGroup.TopChord;     // the opposite layer (straight branches)
 
             // rectangular layer
             var R = new int[nx + 1, ny + 1];
@@ -77,7 +77,7 @@ namespace TrussBuilder.Core
             for (int j = 0; j <= ny; j++) for (int i = 0; i < nx; i++) bar(R[i, j], R[i + 1, j], rectG);
             for (int i = 0; i <= nx; i++) for (int j = 0; j < ny; j++) bar(R[i, j], R[i, j + 1], rectG);
 
-            if (s.SpaceType == SpaceType.Pyramid)
+            if (s.SpaceType == SpaceType.Offset)
             {
                 // opposite nodes in the middle of each panel (the pyramid apex)
                 var W = new int[nx, ny];

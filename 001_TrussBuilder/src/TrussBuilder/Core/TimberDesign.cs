@@ -153,14 +153,14 @@ public static class TimberDesign
     }
 
     /// <summary>Width ladder per grade.</summary>
-    public static double[] Widths(TimberGrade g) => g != TimberGrade.GL
+    public static double[] Widths(TimberGrade g) => g != TimberGrade.C24
         ? new double[] { 100, 120, 140, 160, 180, 200, 220, 240, 260, 280 }
         : new double[] { 100, 120, 140, 160, 180, 200, 240 };
 
-    /// <summary>Depth ladder: GL 80–280 mm; other grades 80–2000 mm in 40 mm steps.</summary>
+    /// <summary>Depth ladder: C24 80–280 mm; other grades 80–2000 mm in 40 mm steps.</summary>
     public static double[] Heights(TimberGrade g)
     {
-        if (g == TimberGrade.GL) return new double[] { 80, 100, 120, 140, 160, 180, 200, 220, 240, 260, 280 };
+        if (g == TimberGrade.C24) return new double[] { 80, 100, 120, 140, 160, 180, 200, 220, 240, 260, 280 };
         var h = new List<double>();
         for (double x = 80; x <= 2000; x += 40) h.Add(x);
         return h.ToArray();
