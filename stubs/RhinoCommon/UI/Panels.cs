@@ -1,0 +1,51 @@
+// Stand-in for RhinoCommon's docked panels: a registered panel is created once when first opened,
+// and its load events are raised then. Rhino's own Layers and Sun panels exist without content.
+using System.Reflection;
+using Rhino.PlugIns;
+
+namespace Rhino.UI;
+
+public enum PanelType { System = 1 }
+
+public static class PanelIds
+{
+    public static Guid Layers => new("3610bf83-047d-4f7f-93fd-163ea305b493");
+    public static Guid Sun => new("1012681e-d276-49d3-9cd9-7de92dc2404a");
+}
+
+public static class Panels
+{
+    static readonly Dictionary<Guid, (Type Type, string Caption)> registered = new();
+    /// The panels opened so far.
+    internal static readonly Dictionary<Guid, Eto.Forms.Panel> Open = new();
+
+    public static void RegisterPanel(PlugIn plugIn, Type type, string caption, System.Drawing.Icon icon, PanelType panelType) =>
+        registered[type.GUID] = (type, caption);
+
+    public static void RegisterPanel(PlugIn plugIn, Type type, string caption, Assembly iconAssembly, string iconResourceId, PanelType panelType) =>
+        registered[type.GUID] = (type, caption);
+
+    public static bool OpenPanelAsSibling(Guid panelId, Guid siblingPanelId, bool makeSelectedPanel)
+    {
+        if (siblingPanelId != PanelIds.Layers && siblingPanelId != PanelIds.Sun && !Open.ContainsKey(siblingPanelId)) return false;
+        return Show(panelId);
+    }
+
+    public static void OpenPanel(Guid panelId, bool makeSelectedPanel) => Show(panelId);
+
+    static bool Show(Guid id)
+    {
+        if (id == PanelIds.Layers || id == PanelIds.Sun)
+        {
+            RhinoApp.WriteLine((id == PanelIds.Sun ? "Sun" : "Layers") + " panel shown.");
+            return true;
+        }
+        if (!registered.TryGetValue(id, out var p)) return false;
+        if (Open.ContainsKey(id)) return true;
+        var panel = (Eto.Forms.Panel)Activator.CreateInstance(p.Type);
+        Open[id] = panel;
+        panel.TriggerLoad();
+        RhinoApp.WriteLine(p.Caption + " panel shown.");
+        return true;
+    }
+}
