@@ -12,6 +12,9 @@ public class Dialog : Window
 {
     public Button DefaultButton { get; set; }
     public Button AbortButton { get; set; }
+
+    /// Headless, nobody clicks in a modal dialog: the tests get each one here once it is shown.
+    internal static Action<Dialog> Shown;
 }
 
 public class Dialog<T> : Dialog
@@ -23,6 +26,7 @@ public class Dialog<T> : Dialog
     public T ShowModal(Control owner)
     {
         TriggerLoad();
+        Shown?.Invoke(this);
         return _result;
     }
 }

@@ -26,6 +26,8 @@ internal static class RhinoHost
         commands.Clear();
         input = null;
         exit = false;
+        foreach (var panel in UI.Panels.Open.Values) panel.TriggerUnLoad();   // the earlier model's panels close
+        UI.Panels.Open.Clear();
         foreach (var a in assemblies) Load(a);
         RhinoApp.RaiseIdle();
         return RhinoDoc.ActiveDoc;

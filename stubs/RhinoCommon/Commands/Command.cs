@@ -10,5 +10,13 @@ public abstract class Command
     public abstract string EnglishName { get; }
     protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
 
-    internal Result Run(RhinoDoc doc) => RunCommand(doc, default);
+    internal Result Run(RhinoDoc doc)
+    {
+        try { return RunCommand(doc, default); }
+        finally
+        {
+            foreach (var o in Input.Custom.GetObject.PostSelected) o.IsSelected = false;
+            Input.Custom.GetObject.PostSelected.Clear();
+        }
+    }
 }

@@ -199,6 +199,9 @@ public class GetObject : GetBaseClass
     bool closedCurvesOnly;
     ObjRef picked;
 
+    /// Objects picked at the prompt (not pre-selected): Rhino unselects them when the command ends.
+    internal static readonly List<RhinoObject> PostSelected = new();
+
     public ObjectType GeometryFilter { get; set; }
     public GeometryAttributeFilter GeometryAttributeFilter { set => closedCurvesOnly = value == GeometryAttributeFilter.ClosedCurve; }
     public bool SubObjectSelect { get; set; }
@@ -240,6 +243,7 @@ public class GetObject : GetBaseClass
                 return null;
             }
             fit.IsSelected = true;
+            PostSelected.Add(fit);
             picked = new ObjRef(fit);
             return GetResult.Object;
         });
