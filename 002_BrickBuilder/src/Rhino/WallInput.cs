@@ -162,7 +162,7 @@ namespace BrickBuilder.RhinoUI
             bool ccwLeft;
             if (Closed) ccwLeft = Raw.SignedArea() > 0;
             else ccwLeft = Raw.TotalTurning() >= -1e-6;
-            bool leftPath = edge == EdgeKind.Inside ? ccwLeft : !ccwLeft;
+            bool leftPath = edge == EdgeKind.Outer ? ccwLeft : !ccwLeft;
             if (flip) leftPath = !leftPath;
             PathLeft = leftPath ? Raw : Raw.Reversed();
         }
