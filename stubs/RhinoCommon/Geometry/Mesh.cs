@@ -178,9 +178,9 @@ public class Mesh : GeometryBase
         foreach (var f in brep.F)
         {
             var m = new Mesh();
-            const int digits = 6;
+            const int digits = 3;   // the model tolerance; finer scaling overflows Clipper2's integer math (it never ends)
             var index = new Dictionary<(long, long), int>();
-            (long, long) Key(double x, double y) => ((long)Math.Round(x * 1e6), (long)Math.Round(y * 1e6));
+            (long, long) Key(double x, double y) => ((long)Math.Round(x * 1e3), (long)Math.Round(y * 1e3));
             var paths = new PathsD();
             foreach (var r in f.Rings)
             {

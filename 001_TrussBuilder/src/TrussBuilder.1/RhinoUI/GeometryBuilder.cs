@@ -88,7 +88,7 @@ public sealed class GeometryBuilder
         items.Clear();
         ComputeEnds();
         if (!preview) AddAxes();
-        if (detail != DetailLevel.Skeleton)
+        if (detail != DetailLevel.Axes)
         {
             foreach (var bar in t.Bars)
             {

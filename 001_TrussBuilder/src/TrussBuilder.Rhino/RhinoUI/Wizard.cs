@@ -39,6 +39,7 @@ namespace TrussBuilder.RhinoUI
         {
             s = TrussBuilderPlugin.Instance != null ? TrussBuilderPlugin.Instance.LoadSettings() : new TrussSettings();
             if (presetKind.HasValue) s.Kind = presetKind.Value;       // the calling command fixed the structure kind
+            if (s.Kind == StructureKind.Space) s.Material = MaterialKind.Steel;     // space frames are steel tubes + balls
             ClearOverrides();
             conduit = new PreviewConduit();
             // step order differs per structure kind – but both lists share the same slot numbers
@@ -242,7 +243,7 @@ namespace TrussBuilder.RhinoUI
                 try
                 {
                     var gb = new GeometryBuilder(doc, cf, design, preview: true);
-                    var mode = withCopies ? s.Detail : DetailLevel.WithBallNodes;   // before the output step the preview shows the full truss with its joints
+                    var mode = withCopies ? s.Detail : DetailLevel.Full;   // before the output step the preview shows the full truss with its joints
                     conduit.SetSolids(topo, cf, gb.PreviewItems(mode), copies);
                 }
                 catch { conduit.Set(topo, cf, copies); }
@@ -736,7 +737,7 @@ namespace TrussBuilder.RhinoUI
                 if (o == iBack) return Nav.Back;
                 if (o == iHelp) { ShowHelp(Loc.T("Result", "Ergebnis"), HelpDesign); continue; }
                 if (o == iAuto) { ClearOverrides(); continue; }
-                if (idx.TryGetValue(o, out var g)) if (PickSection(g) == Nav.Cancel) return Nav.Cancel;
+                if (idx.TryGetValue(o, out var grp)) if (PickSection(grp) == Nav.Cancel) return Nav.Cancel;
             }
             if (design != null) foreach (var line in Report.Lines(design)) RhinoApp.WriteLine(line);
             return Nav.Next;
@@ -967,7 +968,7 @@ Loc.T("Detail\n• AxesOnly – system lines only\n• Members – solid members
                 try
                 {
                     var gb = new SpaceGeometryBuilder(doc, rf, design);
-                    DetailLevel mode = s.Detail == DetailLevel.Axes ? DetailLevel.Members : (s.Detail == DetailLevel.Members ? DetailLevel.Members : DetailLevel.WithBallNodes);
+                    DetailLevel mode = s.Detail == DetailLevel.Axes ? DetailLevel.Members : (s.Detail == DetailLevel.Members ? DetailLevel.Members : DetailLevel.Full);
                     conduit.SetSolids(null, null, gb.PreviewItems(mode), null);
                 }
                 catch { conduit.Set(null, null, null); }

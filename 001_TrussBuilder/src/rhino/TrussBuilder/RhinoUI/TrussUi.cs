@@ -292,16 +292,16 @@ namespace TrussBuilder.RhinoUI
         {
             if (s.Kind == StructureKind.Space)
             {
-                string outSpc = s.Detail == DetailLevel.AxesOnly ? "axes only"
+                string outSpc = s.Detail == DetailLevel.Axes ? "axes only"
                     : (s.Detail == DetailLevel.Members ? "tubes only" : "tubes + ball nodes");
                 return new StatusLine(
                     "Space frame · " + SteelMat.Name(s.SteelGrade) + " tubes · " +
-                    (s.SpaceType == SpaceType.OffsetPyramid ? "offset pyramids" : "orthogonal grid") + " · " +
+                    (s.SpaceType == SpaceType.Offset ? "offset pyramids" : "orthogonal grid") + " · " +
                     (s.SpaceSupport == SpaceSupport.Edges ? "supported on all edges" : "supported at 4 corners") + " · " +
                     "rectangle = " + (s.RectIsTop ? "top" : "bottom") + " layer · output: " + outSpc + ".",
                     Tone.Neutral);
             }
-            string outText = s.Detail == DetailLevel.AxesOnly ? "system lines only"
+            string outText = s.Detail == DetailLevel.Axes ? "system lines only"
                 : (s.Detail == DetailLevel.Members ? "members" : "members + joints");
             string shape = Loc.ShapeName(s.Shape).ToLowerInvariant();
             string type = Loc.TypeName(s.Type);
@@ -313,7 +313,7 @@ namespace TrussBuilder.RhinoUI
                     " · chords " + Loc.FamilyName(s.ChordFamily) + ", " +
                     (warren ? "" : "verticals " + Loc.FamilyName(s.VerticalFamily) + ", ") +
                     "diagonals " + Loc.FamilyName(s.DiagonalFamily) +
-                    " · top chord held at " + (s.Bracing == Bracing.EveryNode ? "every node" : "every second node") +
+                    " · top chord held at " + (s.Bracing == LateralBracing.EveryNode ? "every node" : "every second node") +
                     " · output: " + outText + ".",
                     Tone.Neutral);
             }
@@ -321,7 +321,7 @@ namespace TrussBuilder.RhinoUI
             return new StatusLine(
                 "Timber truss · " + tm.Name + " " + (tm.Glulam ? "glulam" : "solid timber") + " · " + type + " · " + shape +
                 " · member width " + (s.TimberWidth > 0 ? s.TimberWidth + " mm" : "automatic") +
-                " · top chord held at " + (s.Bracing == Bracing.EveryNode ? "every node" : "every second node") +
+                " · top chord held at " + (s.Bracing == LateralBracing.EveryNode ? "every node" : "every second node") +
                 " · output: " + outText + ".",
                 Tone.Neutral);
         }
@@ -371,7 +371,7 @@ namespace TrussBuilder.RhinoUI
                 SpaceTopology sp = r.Space;
                 o.Title = "Space frame " + F(sp.Lx, 2) + " × " + F(sp.Ly, 2) + " m · " +
                           SteelMat.Name(s.SteelGrade) + " tubes · " +
-                          (s.SpaceType == SpaceType.OffsetPyramid ? "offset pyramids" : "orthogonal grid") +
+                          (s.SpaceType == SpaceType.Offset ? "offset pyramids" : "orthogonal grid") +
                           " · depth " + M(sp.Depth) + " · " + sp.Nx + " × " + sp.Ny + " modules · " +
                           (s.SpaceSupport == SpaceSupport.Edges ? "edge supports" : "4 corner supports");
                 double qArea = Math.Max(1e-6, sp.Lx * sp.Ly);
