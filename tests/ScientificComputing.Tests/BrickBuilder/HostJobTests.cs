@@ -7,6 +7,8 @@ using Rhino.DocObjects;
 using Rhino.Geometry;
 using Plugin = BrickBuilder.BrickBuilderPlugin;
 
+using static ScientificComputing.Tests.HostSession;
+
 namespace ScientificComputing.Tests.BrickBuilder;
 
 /// The jobs of BrickBuilder as the host runs them: typed answers through RhinoApp.RunScript.
@@ -15,17 +17,7 @@ public class HostJobTests
 {
     RhinoDoc doc;
 
-    static string Out(Action action)
-    {
-        var old = Console.Out;
-        var w = new StringWriter();
-        Console.SetOut(w);
-        try { action(); } finally { Console.SetOut(old); }
-        return w.ToString();
-    }
-
     string Start() => Out(() => doc = RhinoConsole.Host.Start());
-    static string Run(string script) => Out(() => RhinoApp.RunScript(script, false));
 
     string LayerOf(RhinoObject o) => doc.Layers[o.Attributes.LayerIndex].FullPath;
     List<RhinoObject> On(string layer) => doc.Objects.All.Where(o => LayerOf(o) == "BrickBuilder::" + layer).ToList();
@@ -92,7 +84,6 @@ public class HostJobTests
         Assert.Equal(doc.Objects.All.Skip(1).Select(o => o.Id), group.Members);
     }
 
-    static List<Control> Tree(Control c) => [c, .. c.Controls.SelectMany(Tree)];
 
     static T After<T>(List<Control> all, string label) =>
         all.Skip(all.FindLastIndex(c => c is Label l && l.Text == label) + 1).OfType<T>().First();
@@ -108,7 +99,7 @@ public class HostJobTests
         var panel = (BrickBuilderPanel)Rhino.UI.Panels.Open[BrickBuilderPanel.PanelId];
         try
         {
-            var all = Tree(panel);
+            var all = Tree(panel).ToList();
             After<DropDown>(all, "Format").SelectedIndex = 1;                                      // DF
             After<DropDown>(all, "Bond").SelectedIndex = 5;                                        // Flemish
             After<DropDown>(all, "Thickness").SelectedIndex = 0;                                   // half brick

@@ -5,6 +5,8 @@ using TrussBuilder;
 using TrussBuilder.Core;
 using TrussBuilder.RhinoUI;
 
+using static ScientificComputing.Tests.HostSession;
+
 namespace ScientificComputing.Tests.TrussBuilder;
 
 /// The TrussBuilder jobs as a user meets them: the plug-in loaded by the host, commands typed with RunScript.
@@ -16,23 +18,11 @@ public class HostJobTests
     // every step after the curve left as it is: panels, pattern, outline, depth, loads, material, design
     const string Defaults = "_Enter _Enter _Enter _Enter _Enter _Enter _Enter ";
 
-    static string Out(Action act)
-    {
-        var old = Console.Out;
-        var log = new StringWriter();
-        Console.SetOut(log);
-        try { act(); } finally { Console.SetOut(old); }
-        return log.ToString();
-    }
-
-    static string Run(string script) => Out(() => RhinoApp.RunScript(script, false));
 
     /// The objects of the last run, counted per layer below TrussBuilder.
     static Dictionary<string, int> Made(RhinoDoc doc) => TrussBuilderPlugin.LastIds.Select(doc.Objects.Find)
         .GroupBy(o => doc.Layers[o.Attributes.LayerIndex].FullPath.Replace("TrussBuilder::", ""))
         .ToDictionary(g => g.Key, g => g.Count());
-
-    static IEnumerable<Control> Tree(Control c) => c.Controls.SelectMany(Tree).Prepend(c);
 
     static T Find<T>(string text) where T : Control =>
         Tree(Panel).OfType<T>().First(c => (c is Button b ? b.Text : c is CheckBox x ? x.Text : "") == text);

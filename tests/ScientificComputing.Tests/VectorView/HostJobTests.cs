@@ -3,6 +3,8 @@ using Rhino;
 using Rhino.Geometry;
 using VectorView;
 
+using static ScientificComputing.Tests.HostSession;
+
 namespace ScientificComputing.Tests.VectorView;
 
 /// The VectorView jobs as a user meets them: the plug-in loaded by the host, commands typed with RunScript.
@@ -11,18 +13,6 @@ public class HostJobTests
 {
     const string Scene = "Box plate -5000,-5000,-200 15000,15000,0 Box a 0,0,0 3000,3000,6000 Box b 5000,2000,0 8000,5000,3000 ";
 
-    static string Out(Action act)
-    {
-        var old = Console.Out;
-        var log = new StringWriter();
-        Console.SetOut(log);
-        try { act(); } finally { Console.SetOut(old); }
-        return log.ToString();
-    }
-
-    static string Run(string script) => Out(() => RhinoApp.RunScript(script, false));
-
-    static IEnumerable<Control> Tree(Control c) => c.Controls.SelectMany(Tree).Prepend(c);
 
     static string Text(Control c) => c switch { Label l => l.Text, Button b => b.Text, CheckBox x => x.Text, _ => null } ?? "";
 
