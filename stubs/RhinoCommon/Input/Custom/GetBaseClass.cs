@@ -22,7 +22,7 @@ public abstract class GetBaseClass
 
         public string Shown =>
             Toggle != null ? Local + "=" + (Toggle.CurrentValue ? Toggle.On : Toggle.Off)
-            : Double != null ? Local + "=" + Double.CurrentValue.ToString(CultureInfo.InvariantCulture)
+            : Double != null ? Local + "=" + Double.CurrentValue.ToString("0.###", CultureInfo.InvariantCulture)
             : Integer != null ? Local + "=" + Integer.CurrentValue.ToString(CultureInfo.InvariantCulture)
             : List != null ? Local + "=" + List[ListIndex]
             : Local;
@@ -74,7 +74,7 @@ public abstract class GetBaseClass
         while (true)
         {
             string shown = prompt
-                + (defaultNumber is double d ? " <" + d.ToString(CultureInfo.InvariantCulture) + ">" : "")
+                + (defaultNumber is double d ? " <" + d.ToString("0.###", CultureInfo.InvariantCulture) + ">" : "")
                 + (options.Count > 0 ? " ( " + string.Join("  ", options.Select(o => o.Shown)) + " )" : "");
             var word = RhinoHost.Ask(shown);
             if (word == null) return GetResult.Cancel;
