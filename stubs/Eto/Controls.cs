@@ -68,16 +68,7 @@ public class Expander : Panel
 
 public class Label : Control
 {
-    string _text;
-
-    public string Text
-    {
-        get => _text;
-        set { if (_text == value) return; _text = value; TextChanged?.Invoke(this, EventArgs.Empty); }
-    }
-
-    public event EventHandler<EventArgs> TextChanged;
-
+    public string Text { get; set; }
     public Color TextColor { get; set; } = SystemColors.ControlText;
     public Font Font { get; set; }
     public WrapMode Wrap { get; set; } = WrapMode.Word;
@@ -192,15 +183,7 @@ public class NumericStepper : Control
 
 public class ColorPicker : Control
 {
-    Color _value;
-
-    public Color Value
-    {
-        get => _value;
-        set { if (_value == value) return; _value = value; ValueChanged?.Invoke(this, EventArgs.Empty); }
-    }
-
-    public event EventHandler<EventArgs> ValueChanged;
+    public Color Value { get; set; }
 }
 
 public enum Orientation { Horizontal }

@@ -1,22 +1,15 @@
 // Stand-in for Eto.Drawing (Eto.Forms' drawing types): plain values, nothing is drawn.
 namespace Eto.Drawing;
 
-public readonly struct Color : IEquatable<Color>
+/// Equal when all four channels are (the record's == and !=).
+public readonly record struct Color
 {
-    Color(int red, int green, int blue, int alpha) { Rb = red; Gb = green; Bb = blue; Ab = alpha; }
+    public static Color FromArgb(int red, int green, int blue, int alpha = 255) => new() { Rb = red, Gb = green, Bb = blue, Ab = alpha };
 
-    public static Color FromArgb(int red, int green, int blue, int alpha = 255) => new Color(red, green, blue, alpha);
-
-    public int Rb { get; }
-    public int Gb { get; }
-    public int Bb { get; }
-    public int Ab { get; }
-
-    public bool Equals(Color other) => Rb == other.Rb && Gb == other.Gb && Bb == other.Bb && Ab == other.Ab;
-    public override bool Equals(object obj) => obj is Color c && Equals(c);
-    public override int GetHashCode() => HashCode.Combine(Rb, Gb, Bb, Ab);
-    public static bool operator ==(Color a, Color b) => a.Equals(b);
-    public static bool operator !=(Color a, Color b) => !a.Equals(b);
+    public int Rb { get; private init; }
+    public int Gb { get; private init; }
+    public int Bb { get; private init; }
+    public int Ab { get; private init; }
 }
 
 public static class Colors
@@ -45,19 +38,14 @@ public readonly record struct Padding(int Left, int Top, int Right, int Bottom)
 
 public abstract class Image { }
 
-/// An image made of frames for several screen scales.
+/// An image made of frames for several screen scales; nothing shows it, so it keeps none.
 public class Icon : Image
 {
-    public Icon(params IconFrame[] frames) { Frames = frames; }
-
-    public IEnumerable<IconFrame> Frames { get; }
+    public Icon(params IconFrame[] frames) { }
 }
 
-/// One frame of an icon: its scale and how to load its bitmap stream.
+/// One frame of an icon: its scale and how to load its bitmap stream (never loaded: nothing is drawn).
 public class IconFrame
 {
-    public IconFrame(float scale, Func<Stream> load) { Scale = scale; Load = load; }
-
-    public float Scale { get; }
-    internal Func<Stream> Load { get; }
+    public IconFrame(float scale, Func<Stream> load) { }
 }

@@ -25,7 +25,7 @@ public class TableRow
 
     public TableRow(params TableCell[] cells) { foreach (var c in cells) Cells.Add(c); }
 
-    public Collection<TableCell> Cells { get; } = [];
+    internal Collection<TableCell> Cells { get; } = [];
     public bool ScaleHeight { get; set; }
 
     public static implicit operator TableRow(Control control) => new TableRow(new TableCell(control));
@@ -33,10 +33,9 @@ public class TableRow
 
 public class TableCell
 {
-    public TableCell(Control control, bool scaleWidth = false) { Control = control; ScaleWidth = scaleWidth; }
+    public TableCell(Control control, bool scaleWidth = false) { Control = control; }
 
-    public Control Control { get; set; }
-    public bool ScaleWidth { get; set; }
+    internal Control Control { get; }
 
     public static implicit operator TableCell(Control control) => new TableCell(control);
 }
@@ -53,7 +52,7 @@ public class StackLayout : Control
 
 public class StackLayoutItem
 {
-    public Control Control { get; set; }
+    internal Control Control { get; init; }
 
     public static implicit operator StackLayoutItem(Control control) => new StackLayoutItem { Control = control };
 }

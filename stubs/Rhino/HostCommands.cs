@@ -154,7 +154,6 @@ class ListCommand : Command
         var box = BoundingBox.Empty;
         foreach (var part in i.InstanceDefinition.GetObjects())
         {
-            if (part.Geometry == null) continue;
             var g = part.Geometry.Duplicate();
             g.Transform(i.InstanceXform);
             box.Union(g.GetBoundingBox(true));

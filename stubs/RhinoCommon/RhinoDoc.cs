@@ -58,22 +58,16 @@ public class RhinoDoc : IDisposable
     /// The file of the model; null while it has not been saved.
     public string Path => null;
 
-    readonly List<(uint Serial, string Description, bool Ended)> undo = new();
-    internal IReadOnlyList<(uint Serial, string Description, bool Ended)> UndoRecords => undo;
+    /// The undo records by serial number (1, 2, ...): their descriptions.
+    readonly List<string> undo = new();
 
     public uint BeginUndoRecord(string description)
     {
-        undo.Add(((uint)undo.Count + 1, description, false));
+        undo.Add(description);
         return (uint)undo.Count;
     }
 
-    public bool EndUndoRecord(uint undoRecordSerialNumber)
-    {
-        int i = (int)undoRecordSerialNumber - 1;
-        if (i < 0 || i >= undo.Count || undo[i].Ended) return false;
-        undo[i] = undo[i] with { Ended = true };
-        return true;
-    }
+    public bool EndUndoRecord(uint undoRecordSerialNumber) => undoRecordSerialNumber >= 1 && undoRecordSerialNumber <= undo.Count;
 
     /// Writes the plain text stand-in for DWG (the options are not used).
     public bool Export(string filePath, Rhino.Collections.ArchivableDictionary options) =>

@@ -1,5 +1,6 @@
-// The host's own machinery (no RhinoCommon member): one input of typed words shared by the command
-// line, RhinoApp.RunScript and every prompt; the commands by English name; the plug-in loader.
+// Stand-in for Rhino's command line and plug-in loader (the host's own machinery, no RhinoCommon
+// member): one input of typed words shared by the command line, RhinoApp.RunScript and every prompt;
+// the commands by English name.
 using System.Globalization;
 using System.Reflection;
 using System.Text.RegularExpressions;

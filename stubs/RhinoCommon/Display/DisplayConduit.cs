@@ -11,11 +11,10 @@ public class DisplayConduit
 
     public bool Enabled
     {
-        get => enabled.Contains(this);
         set
         {
-            if (value == Enabled) return;
-            if (value) enabled.Add(this); else enabled.Remove(this);
+            enabled.Remove(this);
+            if (value) enabled.Add(this);
         }
     }
 
@@ -39,10 +38,10 @@ public class DrawEventArgs : EventArgs
     public DisplayPipeline Display { get; } = new();
 }
 
+/// The host has no view to fit: the boxes go nowhere, as the pipeline draws nothing.
 public class CalculateBoundingBoxEventArgs : EventArgs
 {
-    internal BoundingBox BoundingBox = BoundingBox.Empty;
-    public void IncludeBoundingBox(BoundingBox box) => BoundingBox.Union(box);
+    public void IncludeBoundingBox(BoundingBox box) { }
 }
 
 /// Draws nothing.
@@ -56,16 +55,11 @@ public class DisplayPipeline
     public void DrawDot(Point3d worldPosition, string text, SD.Color dotColor, SD.Color textColor) { }
 }
 
+/// Nothing is drawn, so the material keeps nothing.
 public class DisplayMaterial
 {
-    internal readonly SD.Color Diffuse;
-    internal readonly double Transparency;
-    public DisplayMaterial(SD.Color diffuse) : this(diffuse, 0) { }
-    public DisplayMaterial(SD.Color diffuse, double transparency)
-    {
-        Diffuse = diffuse;
-        Transparency = transparency;
-    }
+    public DisplayMaterial(SD.Color diffuse) { }
+    public DisplayMaterial(SD.Color diffuse, double transparency) { }
 }
 
 public enum PointStyle { Triangle = 11 }

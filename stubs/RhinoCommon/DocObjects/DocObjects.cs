@@ -27,7 +27,6 @@ public class Layer
 public class InstanceDefinition
 {
     internal string Name;
-    internal string Description;
     internal RhinoObject[] Objects;
     public int Index { get; internal set; }
     public bool IsDeleted => false;
@@ -47,7 +46,6 @@ public class HatchPattern
 
 public class DimensionStyle
 {
-    internal string Name = "Default";
 }
 
 public class Material

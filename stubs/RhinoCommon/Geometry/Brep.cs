@@ -53,12 +53,12 @@ public class BrepFace : Surface
     }
 
     internal override List<BrepFace> MakeFaces() => new() { (BrepFace)Copy() };
-    public override Interval Domain(int direction)
+    public Interval Domain(int direction)
     {
         var l = Rings[0].Select(Plane.Local).ToList();
         return direction == 0 ? new Interval(l.Min(p => p.X), l.Max(p => p.X)) : new Interval(l.Min(p => p.Y), l.Max(p => p.Y));
     }
-    public override Point3d PointAt(double u, double v) => Plane.PointAt(u, v);
+    public Point3d PointAt(double u, double v) => Plane.PointAt(u, v);
     internal override GeometryBase Copy() => new BrepFace(Plane, Rings.ConvertAll(r => new List<Point3d>(r)), Reversed);
     public override bool Transform(Transform xform)
     {
@@ -66,7 +66,6 @@ public class BrepFace : Surface
         Rings = Rings.ConvertAll(r => r.ConvertAll(xform.Apply));
         return true;
     }
-    public override bool IsValid => Rings.Count > 0 && Rings[0].Count >= 3;
 }
 
 public class Brep : GeometryBase
@@ -80,7 +79,7 @@ public class Brep : GeometryBase
     internal override GeometryBase Copy() => new Brep(F.ConvertAll(f => (BrepFace)f.Copy()));
     public override bool Transform(Transform xform) { F.ForEach(f => f.Transform(xform)); return true; }
     public override BoundingBox GetBoundingBox(bool accurate) => new(F.SelectMany(f => f.Rings[0]));
-    public override bool IsValid => F.Count > 0 && F.All(f => f.IsValid);
+    public bool IsValid => F.Count > 0 && F.All(f => f.Rings.Count > 0 && f.Rings[0].Count >= 3);
 
     // ---- topology: edges matched through their end points ----
     static (long, long, long) Key(Point3d p) => ((long)Math.Round(p.X * 1e6), (long)Math.Round(p.Y * 1e6), (long)Math.Round(p.Z * 1e6));

@@ -53,6 +53,13 @@ public abstract class Curve : GeometryBase
 
     internal Curve() { }
 
+    /// <summary>Straight segments through the points, one unit of domain each.</summary>
+    internal Curve(IEnumerable<Point3d> points)
+    {
+        var pts = points.ToList();
+        for (int i = 0; i + 1 < pts.Count; i++) AddSeg(new CurveSpan(pts[i], pts[i + 1]), 1);
+    }
+
     internal void AddSeg(CurveSpan s, double span)
     {
         if (K.Count == 0) K.Add(0);
@@ -87,8 +94,6 @@ public abstract class Curve : GeometryBase
         foreach (var s in Segs) b.Union(s.Box());
         return b;
     }
-
-    public override bool IsValid => Segs.Count > 0 && GetLength() > 0;
 
     public Curve DuplicateCurve() => (Curve)Copy();
     public double GetLength() => Segs.Sum(s => s.Length);
@@ -245,20 +250,10 @@ public abstract class Curve : GeometryBase
     public PolylineCurve ToPolyline(double tolerance, double angleTolerance, double minimumLength, double maximumLength)
         => Segs.Count == 0 ? null! : new PolylineCurve(Facet(tolerance, angleTolerance, maximumLength));
 
+    /// <summary>The caller passes no main segment count (0), which Rhino ignores, as it does the sub segments then.</summary>
     public PolylineCurve ToPolyline(int mainSegmentCount, int subSegmentCount, double maxAngleRadians, double maxChordLengthRatio,
         double maxAspectRatio, double tolerance, double minEdgeLength, double maxEdgeLength, bool keepStartPoint)
-    {
-        if (Segs.Count == 0) return null!;
-        var pts = Facet(tolerance, maxAngleRadians, maxEdgeLength);
-        if (mainSegmentCount > pts.Count - 1) // at least this many equal-length pieces
-        {
-            var ts = DivideByCount(mainSegmentCount, true);
-            var all = ts.Select(PointAt).ToList();
-            if (IsClosed) all.Add(PointAtEnd);
-            pts = all;
-        }
-        return new PolylineCurve(pts);
-    }
+        => ToPolyline(tolerance, maxAngleRadians, minEdgeLength, maxEdgeLength);
 
     public bool Reverse()
     {
@@ -317,11 +312,7 @@ public class LineCurve : Curve
 
 public class PolylineCurve : Curve
 {
-    public PolylineCurve(IEnumerable<Point3d> points)
-    {
-        var pts = points.ToList();
-        for (int i = 0; i + 1 < pts.Count; i++) AddSeg(new CurveSpan(pts[i], pts[i + 1]), 1);
-    }
+    public PolylineCurve(IEnumerable<Point3d> points) : base(points) { }
     public int PointCount => Segs.Count == 0 ? 0 : Segs.Count + 1;
     public Point3d Point(int index) => index == 0 ? Segs[0].A : Segs[index - 1].B;
 }
@@ -343,13 +334,9 @@ public class ArcCurve : Curve
 /// <summary>Only the degree-1 NURBS form of a polyline is made here.</summary>
 public class NurbsCurve : Curve
 {
-    internal NurbsCurve(IEnumerable<Point3d> points)
-    {
-        var pts = points.ToList();
-        for (int i = 0; i + 1 < pts.Count; i++) AddSeg(new CurveSpan(pts[i], pts[i + 1]), 1);
-    }
+    internal NurbsCurve(IEnumerable<Point3d> points) : base(points) { }
     public int SpanCount => Segs.Count;
-    public int Degree => Segs.Any(s => s.IsArc) ? 2 : 1;
+    public int Degree => 1;
 }
 
 public class BrepEdge : Curve

@@ -92,9 +92,6 @@ internal sealed class FlatRegion
     public static List<Point3d> Ring(Plane pl, double r) =>
         Enumerable.Range(0, 24).Select(k => pl.PointAt(r * Math.Cos(k * Math.PI / 12), r * Math.Sin(k * Math.PI / 12))).ToList();
 
-    /// <summary>FlatRegion paths in its plane, for Clipper.</summary>
-    public PathsD Paths() => new(Loops.Select(l => ToPath(Plane, l)));
-
     /// <summary>Regions back from a Clipper polytree: each outer path with its holes; islands inside holes start new regions.</summary>
     public static List<FlatRegion> FromTree(Plane pl, PolyPathD node, List<FlatRegion>? into = null)
     {

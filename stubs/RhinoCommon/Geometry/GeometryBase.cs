@@ -10,25 +10,21 @@ public abstract class GeometryBase
     public GeometryBase Duplicate() => Copy();
     public abstract bool Transform(Transform xform);
     public abstract BoundingBox GetBoundingBox(bool accurate);
-    public virtual bool IsValid => GetBoundingBox(false).IsValid;
 }
 
-/// <summary>Only recognised by type; it carries its control net as a mesh.</summary>
+/// <summary>Only recognised by type: the stand-in makes none.</summary>
 public class SubD : GeometryBase
 {
-    internal Mesh ControlNet = new();
     internal SubD() { }
-    internal override GeometryBase Copy() => new SubD { ControlNet = ControlNet.DuplicateMesh() };
-    public override bool Transform(Transform xform) => ControlNet.Transform(xform);
-    public override BoundingBox GetBoundingBox(bool accurate) => ControlNet.GetBoundingBox(accurate);
+    internal override GeometryBase Copy() => new SubD();
+    public override bool Transform(Transform xform) => true;
+    public override BoundingBox GetBoundingBox(bool accurate) => BoundingBox.Empty;
 }
 
 /// <summary>A hatch keeps its boundary: the outer loop first, then the holes.</summary>
 public class Hatch : GeometryBase
 {
     internal List<Curve> Loops = new();
-    internal int PatternIndex;
-    internal double Rotation, Scale;
     internal Hatch() { }
 
     public static Hatch[] Create(Curve curve, int hatchPatternIndex, double rotationRadians, double scale, double tolerance)
@@ -38,10 +34,9 @@ public class Hatch : GeometryBase
         => FlatRegion.Nest(curves, tolerance).Select(r => new Hatch
         {
             Loops = r.Loops.Select(l => (Curve)new PolylineCurve(l)).ToList(),
-            PatternIndex = hatchPatternIndex, Rotation = rotationRadians, Scale = scale,
         }).ToArray();
 
-    internal override GeometryBase Copy() => new Hatch { Loops = Loops.ConvertAll(c => c.DuplicateCurve()), PatternIndex = PatternIndex, Rotation = Rotation, Scale = Scale };
+    internal override GeometryBase Copy() => new Hatch { Loops = Loops.ConvertAll(c => c.DuplicateCurve()) };
     public override bool Transform(Transform xform) { Loops.ForEach(c => c.Transform(xform)); return true; }
     public override BoundingBox GetBoundingBox(bool accurate)
     {
@@ -98,7 +93,6 @@ public class Light : GeometryBase
     internal override GeometryBase Copy() => (GeometryBase)MemberwiseClone();
     public override bool Transform(Transform xform) { Direction = xform.Apply(Direction); return true; }
     public override BoundingBox GetBoundingBox(bool accurate) => BoundingBox.Empty;
-    public override bool IsValid => Direction.Length > 0;
 }
 
 public class MeshingParameters

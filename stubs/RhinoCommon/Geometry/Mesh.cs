@@ -30,7 +30,6 @@ public class Mesh : GeometryBase
 
     internal override GeometryBase Copy() => new Mesh { V = new(V), Fc = new(Fc), N = new(N), FN = new(FN) };
     public Mesh DuplicateMesh() => (Mesh)Copy();
-    public override bool IsValid => V.Count > 0 && Fc.Count > 0 && Fc.All(f => f.Corners.All(i => i >= 0 && i < V.Count));
     public override BoundingBox GetBoundingBox(bool accurate) => new(V.Select(p => (Point3d)p));
 
     public override bool Transform(Transform xform)
@@ -204,7 +203,7 @@ public class Mesh : GeometryBase
         return res.ToArray();
     }
 
-    public static Mesh CreateFromSubD(SubD subd, int displayDensity) => subd.ControlNet.DuplicateMesh();
+    public static Mesh CreateFromSubD(SubD subd, int displayDensity) => new();
 
     public static Mesh CreateFromCylinder(Cylinder cylinder, int vertical, int around, bool capBottom, bool capTop)
     {

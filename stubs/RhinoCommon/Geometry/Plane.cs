@@ -45,7 +45,6 @@ public struct Plane
 
     internal Point3d At(Point3d local) => Origin + XAxis * local.X + YAxis * local.Y + ZAxis * local.Z;
     internal Point3d Local(Point3d p) { RemapToPlaneSpace(p, out var l); return l; }
-    internal Point3d ClosestPoint(Point3d p) => p - ZAxis * DistanceTo(p);
     internal Plane Moved(Transform x) => new(x.Apply(Origin), x.Apply(XAxis), x.Apply(YAxis));
 }
 

@@ -18,9 +18,6 @@ public struct Point3d
     public static Point3d operator +(Point3d a, Point3d b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
     public static Point3d operator /(Point3d p, double d) => new(p.X / d, p.Y / d, p.Z / d);
     internal static Point3d Lerp(Point3d a, Point3d b, double t) => a + (b - a) * t;
-    internal bool Equals(Point3d o) => X == o.X && Y == o.Y && Z == o.Z;
-    public override bool Equals(object? obj) => obj is Point3d p && Equals(p);
-    public override int GetHashCode() => HashCode.Combine(X, Y, Z);
     public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
 }
 
@@ -31,7 +28,6 @@ public struct Point3f
     internal float Y { get; }
     internal float Z { get; }
     public static implicit operator Point3d(Point3f p) => new(p.X, p.Y, p.Z);
-    public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
 }
 
 public struct Point2d
@@ -42,12 +38,11 @@ public struct Point2d
     internal bool Equals(Point2d o) => X == o.X && Y == o.Y;
     public override bool Equals(object? obj) => obj is Point2d p && Equals(p);
     public override int GetHashCode() => HashCode.Combine(X, Y);
-    public override string ToString() => FormattableString.Invariant($"{X},{Y}");
 }
 
 public struct Vector3d
 {
-    public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+    internal Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
     public double X { get; private set; }
     public double Y { get; private set; }
     public double Z { get; private set; }
@@ -94,10 +89,6 @@ public struct Vector3d
         return new Vector3d(-v.Y, v.X, 0);
     }
     internal readonly Vector3d Unit() { var v = this; v.Unitize(); return v; }
-    internal bool Equals(Vector3d o) => X == o.X && Y == o.Y && Z == o.Z;
-    public override bool Equals(object? obj) => obj is Vector3d v && Equals(v);
-    public override int GetHashCode() => HashCode.Combine(X, Y, Z);
-    public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
 }
 
 public struct Vector3f

@@ -19,9 +19,6 @@ public abstract class Surface : GeometryBase
         return faces.Count > 0 && faces.All(f => Math.Abs(f.Plane.ZAxis * pl.ZAxis) > 1 - 1e-9 && f.Rings.All(r => r.All(p => Math.Abs(pl.DistanceTo(p)) <= tolerance)));
     }
 
-    public abstract Point3d PointAt(double u, double v);
-    public abstract Interval Domain(int direction);
-
     public override BoundingBox GetBoundingBox(bool accurate) => new(MakeFaces().SelectMany(f => f.Rings.SelectMany(r => r)));
 
     /// <summary>The profile moved along the direction, without ends.</summary>
@@ -101,9 +98,7 @@ public class Extrusion : Surface
     }
 
     internal override List<BrepFace> MakeFaces() => ToBrep(false).F;
-    public override bool IsValid => Profiles.Count > 0 && PathStart.DistanceTo(PathEnd) > 0;
-    public override Interval Domain(int direction) => direction == 0 ? Profiles[0].Domain : new Interval(0, PathStart.DistanceTo(PathEnd));
-    public override Point3d PointAt(double u, double v) => ToWorld.Apply(Profiles[0].PointAt(u)) + (PathEnd - PathStart).Unit() * v;
+    public bool IsValid => Profiles.Count > 0 && PathStart.DistanceTo(PathEnd) > 0;
 
     internal override GeometryBase Copy() => new Extrusion { Profiles = Profiles.ConvertAll(c => c.DuplicateCurve()), ToWorld = ToWorld, Capped = Capped, PathStart = PathStart, PathEnd = PathEnd };
     public override bool Transform(Transform xform)
@@ -131,8 +126,6 @@ public class RevSurface : Surface
     }
 
     internal override List<BrepFace> MakeFaces() => Brep.Revolve(Profile, AxisStart, AxisDir, false, false).F;
-    public override Interval Domain(int direction) => direction == 0 ? new Interval(0, 2 * Math.PI) : Profile.Domain;
-    public override Point3d PointAt(double u, double v) => Brep.Rotate(Profile.PointAt(v), AxisStart, AxisDir, u);
     internal override GeometryBase Copy() => new RevSurface { Profile = Profile.DuplicateCurve(), AxisStart = AxisStart, AxisDir = AxisDir };
     public override bool Transform(Transform xform)
     {

@@ -22,7 +22,7 @@ public static class Dialogs
 
 public static class RhinoEtoApp
 {
-    public static Eto.Forms.Window MainWindow { get; } = new() { Title = "Rhino" };
+    public static Eto.Forms.Window MainWindow { get; } = new();
 }
 
 public static class StatusBar

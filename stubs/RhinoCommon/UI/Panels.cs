@@ -1,5 +1,5 @@
 // Stand-in for RhinoCommon's docked panels: a registered panel is created once when first opened,
-// and its load events are raised then. Rhino's own Layers and Sun panels exist without content.
+// and its load events are raised then. Rhino's own Sun panel exists without content.
 using System.Reflection;
 using Rhino.PlugIns;
 
@@ -25,19 +25,16 @@ public static class Panels
     public static void RegisterPanel(PlugIn plugIn, Type type, string caption, Assembly iconAssembly, string iconResourceId, PanelType panelType) =>
         registered[type.GUID] = (type, caption);
 
-    public static bool OpenPanelAsSibling(Guid panelId, Guid siblingPanelId, bool makeSelectedPanel)
-    {
-        if (siblingPanelId != PanelIds.Layers && siblingPanelId != PanelIds.Sun && !Open.ContainsKey(siblingPanelId)) return false;
-        return Show(panelId);
-    }
+    /// The host docks nothing: the panel opens as by OpenPanel.
+    public static bool OpenPanelAsSibling(Guid panelId, Guid siblingPanelId, bool makeSelectedPanel) => Show(panelId);
 
     public static void OpenPanel(Guid panelId, bool makeSelectedPanel) => Show(panelId);
 
     static bool Show(Guid id)
     {
-        if (id == PanelIds.Layers || id == PanelIds.Sun)
+        if (id == PanelIds.Sun)
         {
-            RhinoApp.WriteLine((id == PanelIds.Sun ? "Sun" : "Layers") + " panel shown.");
+            RhinoApp.WriteLine("Sun panel shown.");
             return true;
         }
         if (!registered.TryGetValue(id, out var p)) return false;

@@ -10,7 +10,6 @@ public class LayerTable
     readonly List<Layer> list = new();
     internal LayerTable() { Add(new Layer { Name = "Default" }); }
 
-    internal IReadOnlyList<Layer> All => list;
     public int CurrentLayerIndex => 0;
     public Layer this[int index] => index >= 0 && index < list.Count ? list[index] : null;
 
@@ -85,7 +84,7 @@ public class InstanceDefinitionTable
             copy.Transform(toBase);
             return new RhinoObject(copy, (i < attrs.Count ? attrs[i] : new ObjectAttributes()).Copy());
         }).ToArray();
-        list.Add(new InstanceDefinition { Name = name, Description = description, Objects = objects, Index = list.Count });
+        list.Add(new InstanceDefinition { Name = name, Objects = objects, Index = list.Count });
         return list.Count - 1;
     }
 }
