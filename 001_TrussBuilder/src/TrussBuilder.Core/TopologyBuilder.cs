@@ -11,15 +11,12 @@ namespace TrussBuilder.Core;
 /// </summary>
 public static class TopologyBuilder
 {
-    /// <summary>The symmetric patterns and the gable ridge need an even number of panels.</summary>
-    static bool NeedsEven(TrussSettings s) => s.Type != TrussType.XBraced || s.Shape == ChordShape.Gable;
-
     /// <summary>The panel count corrected for the pattern and the outline, within 2–200; note says why.</summary>
     public static int AdjustPanels(TrussSettings s, int panels, out string? note)
     {
         note = null;
         int n = Math.Max(2, Math.Min(200, panels));
-        if (n % 2 == 1 && NeedsEven(s))
+        if (n % 2 == 1 && (s.Type != TrussType.XBraced || s.Shape == ChordShape.Gable))   // symmetric patterns, gable ridge
         {
             n++;
             string what = s.Type != TrussType.XBraced ? Loc.TypeName(s.Type) : Loc.ShapeName(s.Shape);
@@ -43,20 +40,19 @@ public static class TopologyBuilder
         };
     }
 
-    public static TrussTopology Build(TrussSettings s, List<StationGeom> stations)
+    public static TrussTopology Build(TrussSettings s, List<StationGeom> st)
     {
-        int n = stations.Count - 1;
+        int n = st.Count - 1;
         if (n < 1 || s.Depth <= 0) throw new ArgumentException(Loc.T("No truss: too few stations or no depth.", "Kein Fachwerk: zu wenige Stationen oder keine Höhe."));
         bool bare = s.Type == TrussType.Warren;                    // diagonals only: chord nodes at every second station
         if (bare && n % 2 == 1) throw new ArgumentException(Loc.T("Warren needs an even number of panels.", "Strebenfachwerk braucht eine gerade Anzahl Fächer."));
-        var st = stations;
         var t = new TrussTopology { Panels = n, SpanX = st[n].X - st[0].X };
         double side = s.Role == CurveRole.TopChord ? -1 : 1;      // the other chord is above (+) or below (−) the curve
         bool rods = s.Material == MaterialKind.Steel && s.DiagonalFamily == SteelFamily.Rod;
 
-        TNode Node(int i, double sAt, double x, double y, double zc, int level, bool crossing = false)
+        TNode Node(double sAt, double x, double y, double zc, bool crossing = false)
         {
-            var nd = new TNode { Id = t.Nodes.Count, Station = i, S = sAt, X = x, Y = y, Offset = y - zc, Level = level, Crossing = crossing };
+            var nd = new TNode { Id = t.Nodes.Count, S = sAt, X = x, Y = y, Offset = y - zc, Crossing = crossing };
             t.Nodes.Add(nd);
             return nd;
         }
@@ -70,10 +66,10 @@ public static class TopologyBuilder
             double d = DepthAt(s, xi);
             t.MaxDepth = Math.Max(t.MaxDepth, d);
             bool hasC = !bare || i % 2 == 0, hasO = !bare || i % 2 == 1;
-            c[i] = hasC ? Node(i, st[i].S, st[i].X, st[i].Zc, st[i].Zc, side > 0 ? 0 : 1).Id : -1;
+            c[i] = hasC ? Node(st[i].S, st[i].X, st[i].Zc, st[i].Zc).Id : -1;
             o[i] = !hasO ? -1
                 : d < 1e-6 && hasC ? c[i]                                   // pointed end: the chords meet
-                : Node(i, st[i].S, st[i].X, st[i].Zc + side * d, st[i].Zc, side > 0 ? 1 : 0).Id;
+                : Node(st[i].S, st[i].X, st[i].Zc + side * d, st[i].Zc).Id;
         }
         int[] top = side > 0 ? o : c, bot = side > 0 ? c : o;
         t.SupportA = c[0];
@@ -97,7 +93,7 @@ public static class TopologyBuilder
             if (list.Count == 0) return;
             var bar = new TBar { Id = t.Bars.Count, Group = list[0].Group, Length = list.Sum(m => m.Length) };
             bar.Nodes.Add(list[0].A);
-            foreach (var m in list) { bar.Members.Add(m.Id); bar.Nodes.Add(m.B); m.Bar = bar.Id; }
+            foreach (var m in list) { bar.Members.Add(m.Id); bar.Nodes.Add(m.B); }
             t.Bars.Add(bar);
         }
 
@@ -119,7 +115,7 @@ public static class TopologyBuilder
             if (s.Type == TrussType.KTruss && 2 * i != n)
             {
                 var nb = t.Nodes[bot[i]]; var nt = t.Nodes[top[i]];
-                mid[i] = Node(i, st[i].S, st[i].X, (nb.Y + nt.Y) / 2, st[i].Zc, 2).Id;
+                mid[i] = Node(st[i].S, st[i].X, (nb.Y + nt.Y) / 2, st[i].Zc).Id;
                 var v1 = Member(bot[i], mid[i], MemberGroup.Vertical)!; var v2 = Member(mid[i], top[i], MemberGroup.Vertical)!;
                 v1.LOut = v2.LOut = v1.Length + v2.Length;
                 Bar(v1, v2);
@@ -174,7 +170,7 @@ public static class TopologyBuilder
             double u = ((p2.X - p1.X) * sy - (p2.Y - p1.Y) * sx) / (rx * sy - ry * sx);
             double x = p1.X + u * rx, y = p1.Y + u * ry;
             double f = (x - st[i].X) / (st[j].X - st[i].X);
-            int cr = Node(i, st[i].S + f * (st[j].S - st[i].S), x, y, st[i].Zc + f * (st[j].Zc - st[i].Zc), 2, crossing: true).Id;
+            int cr = Node(st[i].S + f * (st[j].S - st[i].S), x, y, st[i].Zc + f * (st[j].Zc - st[i].Zc), crossing: true).Id;
             double l1 = Math.Sqrt(rx * rx + ry * ry), l2 = Math.Sqrt(sx * sx + sy * sy);
             var h1 = Member(a1, cr, MemberGroup.Diagonal)!; var h2 = Member(cr, b1, MemberGroup.Diagonal)!;
             h1.CrossContinuous = h2.CrossContinuous = true;

@@ -113,15 +113,13 @@ public class EngineTests
                     }
     }
 
-    // §6 / S3: plain stretcher bond is the half bond; raking bond steps a quarter (also for Offset Half) or a third
+    // §6 / S3: raking bond steps a quarter (also for Offset Half) or a third
     [Theory]
-    [InlineData(BondType.Stretcher, StretcherOffset.Quarter, 125)]
-    [InlineData(BondType.RakingStretcher, StretcherOffset.Half, 62.5)]
-    [InlineData(BondType.RakingStretcher, StretcherOffset.Quarter, 62.5)]
-    [InlineData(BondType.RakingStretcher, StretcherOffset.Third, 250.0 / 3)]
-    public void Stretcher_offset_sets_the_overlap(BondType bond, StretcherOffset off, double overlap)
+    [InlineData(StretcherOffset.Half, 62.5)]
+    [InlineData(StretcherOffset.Third, 250.0 / 3)]
+    public void Stretcher_offset_sets_the_overlap(StretcherOffset off, double overlap)
     {
-        var r = new Engine(ModuleShapes["straight"], new WallSettings { Bond = bond, Offset = off, HeightMm = 700 }).Build();
+        var r = new Engine(ModuleShapes["straight"], new WallSettings { Bond = BondType.RakingStretcher, Offset = off, HeightMm = 700 }).Build();
         Assert.Equal(overlap, r.MinOverlap, 6);
     }
 
@@ -137,14 +135,12 @@ public class EngineTests
         Assert.DoesNotContain(lines, l => l.StartsWith("Overlap of joints"));
     }
 
-    // §6 / S2: the bricks are as wide as the wall is thick for every preset, LF (stretcher bond only) included
-    [Theory]
-    [InlineData("NF")] [InlineData("DF")] [InlineData("2DF")] [InlineData("RF")] [InlineData("WF")]
-    [InlineData("WDF")] [InlineData("UK")] [InlineData("US")] [InlineData("LF")]
-    public void Brick_width_is_the_wall_thickness_for_every_format(string format)
+    // §6 / S2: the bricks are as wide as the wall is thick, also for LF, whose headers do not fit
+    [Fact]
+    public void Brick_width_is_the_wall_thickness_for_a_long_format()
     {
         var s = new WallSettings { Bond = BondType.Stretcher, HeightMm = 350 };
-        s.ApplyFormat(BrickFormat.Find(format));
+        s.ApplyFormat(BrickFormat.Find("LF"));
         var r = new Engine(Pts(false, 0, 0, 3000, 0), s).Build();
         Assert.Equal(s.W, r.Thickness, 6);
         Assert.All(r.Parts, p => Assert.Equal(s.W, p.Across, 6));

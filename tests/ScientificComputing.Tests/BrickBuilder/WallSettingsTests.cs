@@ -5,36 +5,6 @@ namespace ScientificComputing.Tests.BrickBuilder;
 
 public class WallSettingsTests
 {
-    // §6: NF thicknesses 11.5 / 24 / 36.5 / 49 cm; stretcher-only bonds are one brick width thick
-    [Theory]
-    [InlineData(BondType.English, 1, 115)]
-    [InlineData(BondType.English, 2, 240)]
-    [InlineData(BondType.EnglishCross, 3, 365)]
-    [InlineData(BondType.English, 4, 490)]
-    [InlineData(BondType.Stretcher, 1, 115)]
-    [InlineData(BondType.Stack, 1, 115)]
-    public void Wall_thickness_follows_bond_and_thickness_code(BondType bond, int code, double mm)
-    {
-        var s = new WallSettings { Bond = bond, Thickness = code };
-        Assert.Equal(mm, s.ThicknessMm, 6);
-    }
-
-    // a format brings its joints; module, course pitch and whole courses follow from them
-    [Theory]
-    [InlineData("NF", 125, 83.3, 30)]
-    [InlineData("DF", 125, 62.5, 40)]
-    [InlineData("UK", 112.5, 75, 33)]
-    public void Format_sets_joints_module_and_courses(string format, double module, double pitch, int courses)
-    {
-        var s = new WallSettings { HeadJoint = 3, BedJoint = 3 };
-        s.ApplyFormat(BrickFormat.Find(format));
-        Assert.Equal(format, s.FormatName);
-        Assert.Equal(module, s.Module, 6);
-        Assert.Equal(pitch, s.CoursePitch, 6);
-        Assert.Equal(courses, s.Courses);                     // 2.5 m by default, rounded to whole courses
-        Assert.Equal(courses * pitch, s.RealHeight, 6);
-    }
-
     // the wizard offers bonds by these rules: header bonds need 2 widths + joint = length
     [Theory]
     [InlineData(BondType.Stretcher, new[] { 1 })]

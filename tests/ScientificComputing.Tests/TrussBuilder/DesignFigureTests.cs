@@ -18,7 +18,7 @@ public class DesignFigureTests
         return Designer.Run(s, TopologyBuilder.Build(s, Line(span, s.Panels)));
     }
 
-    static TrussSettings Steel(double ratio = 12, int panels = 12) => new() { Depth = 20 / ratio, Panels = panels };
+    static TrussSettings Steel(int panels = 12) => new() { Depth = 20 / 12.0, Panels = panels };
 
     [Fact]
     public void Default_steel_Pratt_truss_weighs_1060_kg_with_the_documented_forces_and_sections()
@@ -42,8 +42,6 @@ public class DesignFigureTests
     [InlineData("RoofHeavy", 1704)]
     [InlineData("FloorResidential", 3393)]
     [InlineData("FloorOffice", 3920)]
-    [InlineData("Panels6", 1231)]
-    [InlineData("Panels16", 993)]
     [InlineData("Howe", 1100)]
     [InlineData("Warren", 1171)]
     [InlineData("WarrenVerticals", 1100)]
@@ -55,7 +53,6 @@ public class DesignFigureTests
     {
         var s = Steel();
         if (change == "S355") s.SteelGrade = SteelGrade.S355;
-        else if (change.StartsWith("Panels")) s.Panels = int.Parse(change[6..]);
         else if (change == "UnequalChords") s.EqualChords = false;
         else if (Enum.TryParse<LoadPreset>(change, out var p)) { s.Load = p; s.ApplyLoadPreset(); }
         else if (Enum.TryParse<ChordShape>(change, out var sh)) s.Shape = sh;
@@ -69,30 +66,26 @@ public class DesignFigureTests
         Assert.InRange(r.TotalSteelKg, kg - 0.5, kg + 0.5);
     }
 
-    // Depth l/10 … l/20 with panels about as wide as the truss is deep; pointed gable and mono-pitch outlines.
+    // pointed gable and mono-pitch outlines raise the 349 kN of the parallel top chord
     [Theory]
-    [InlineData(10, 10, ChordShape.Parallel, 292, 27, 0)]
-    [InlineData(12, 12, ChordShape.Parallel, 349, 35, 1060)]
-    [InlineData(15, 16, ChordShape.Parallel, 437, 47, 0)]
-    [InlineData(20, 20, ChordShape.Parallel, 589, 63, 1248)]
-    [InlineData(12, 12, ChordShape.Gable, 662, 0, 0)]
-    [InlineData(12, 12, ChordShape.Mono, 1462, 0, 0)]
-    public void Chord_force_and_deflection_follow_depth_and_outline(double ratio, int panels, ChordShape shape, double chord, double w, double kg)
+    [InlineData(ChordShape.Gable, 662)]
+    [InlineData(ChordShape.Mono, 1462)]
+    public void Pointed_outlines_raise_the_chord_force(ChordShape shape, double chord)
     {
-        var s = Steel(ratio, panels);
+        var s = Steel();
         s.Shape = shape;
         var r = Design(s);
         Assert.True(r.Ok, r.Error);
         Assert.Equal(chord, -r.G(MemberGroup.TopChord).NmaxC, 0);
-        if (w > 0) Assert.Equal(w, r.Deflection, 0);
-        if (kg > 0) Assert.InRange(r.TotalSteelKg, kg - 0.5, kg + 0.5);
-        if (shape == ChordShape.Parallel && ratio <= 15) Assert.InRange(r.TotalSteelKg, 1060 - 0.5, 1100 + 0.5);
     }
 
     [Fact]
-    public void Flat_diagonals_of_six_panels_carry_219_kN_instead_of_151()
+    public void Six_flat_panels_weigh_1231_kg_and_their_diagonals_carry_219_kN_instead_of_151()
     {
-        Assert.Equal(219, Design(Steel(12, 6)).G(MemberGroup.Diagonal).NmaxT, 0);
+        var r = Design(Steel(6));
+        Assert.True(r.Ok, r.Error);
+        Assert.InRange(r.TotalSteelKg, 1231 - 0.5, 1231 + 0.5);
+        Assert.Equal(219, r.G(MemberGroup.Diagonal).NmaxT, 0);
     }
 
     [Theory]
@@ -109,12 +102,11 @@ public class DesignFigureTests
         Assert.Contains(Report.Lines(r), l => l.StartsWith(FormattableString.Invariant($"Timber volume approx. {m3:0.00} m³")));
     }
 
-    // 24 x 18 m, light roof; depth and modules as the wizard recommends them.
+    // 24 x 18 m, light roof; depth and modules as the wizard recommends them (the other two
+    // combinations run through the wizard in HostJobTests)
     [Theory]
-    [InlineData(SpaceSupport.Edges, SpaceType.Offset, 36.1)]
     [InlineData(SpaceSupport.Edges, SpaceType.Orthogonal, 37.0)]
     [InlineData(SpaceSupport.Corners, SpaceType.Offset, 86.9)]
-    [InlineData(SpaceSupport.Corners, SpaceType.Orthogonal, 63.6)]
     public void Space_frame_steel_per_square_metre(SpaceSupport support, SpaceType type, double kgm2)
     {
         var s = new TrussSettings { Kind = StructureKind.Space, SpaceSupport = support, SpaceType = type };

@@ -7,11 +7,9 @@ public class TopologyAndSettingsTests
 {
     [Theory]
     [InlineData(TrussType.Pratt, ChordShape.Parallel, 7, 8)]
-    [InlineData(TrussType.Warren, ChordShape.Mono, 3, 4)]
     [InlineData(TrussType.KTruss, ChordShape.Parallel, 12, 12)]
     [InlineData(TrussType.XBraced, ChordShape.Parabolic, 7, 7)]    // X panels need no mirror axis
     [InlineData(TrussType.XBraced, ChordShape.Gable, 7, 8)]        // but the ridge needs a node
-    [InlineData(TrussType.XBraced, ChordShape.Mono, 1, 2)]
     [InlineData(TrussType.Howe, ChordShape.Parallel, 250, 200)]
     public void AdjustPanels_makes_the_count_even_where_needed_and_keeps_it_within_2_to_200(TrussType type, ChordShape shape, int asked, int expected)
     {

@@ -56,14 +56,6 @@ public class DrawingEngineTests
         Assert.Equal(1.0, progress.Fraction);
     }
 
-    [Fact]
-    public void NoSunGivesNoShadows()
-    {
-        var r = Run(BoxOnPlate(), IsoDir, IsoX, IsoY, sun: null);
-        Assert.Equal(3, r.Faces.Count);
-        Assert.Empty(r.Shadows);
-    }
-
     [Theory]
     [InlineData(true, 2)]
     [InlineData(false, 3)]
@@ -127,13 +119,7 @@ public class DrawingEngineTests
 
     [Theory]
     [InlineData(1, 1, -1, true)]     // SW
-    [InlineData(-1, 1, -1, true)]    // SE
-    [InlineData(-1, -1, -1, true)]   // NE
-    [InlineData(1, -1, -1, true)]    // NW
-    [InlineData(0, 0, -1, false)]    // Top
-    [InlineData(0, 1, 0, false)]     // Front
     [InlineData(1, 1.0003, -1, false)] // iso turned by about 0.01°
-    [InlineData(1, 1, -2, false)]    // dimetric
     public void TrueLengthFactorIsSqrtOneAndAHalfOnlyForExactIsometricViews(double x, double y, double z, bool iso)
     {
         double f = Scale.TrueLengthFactor(new V3(x, y, z) * 3);

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using Rhino.UI;
 using TrussBuilder.Core;
 
 namespace TrussBuilder.RhinoUI
@@ -25,10 +24,10 @@ namespace TrussBuilder.RhinoUI
             var idx = new Dictionary<int, Candidate>();
             foreach (var c in gr.Alternatives)
             {
-                // option names are letters, digits and underscores: "HEA 140" → HEA140, "CHS 60.3x5" → CHS60_3x5,
+                // option names (Opt drops the spaces): "HEA 140" → HEA140, "CHS 60.3x5" → CHS60_3x5,
                 // "2L 60x6" → DoubleAngle60x6, timber 140/240 → h240
-                string key = steel ? c.Name.Replace("2L ", "DoubleAngle").Replace(" ", "").Replace('.', '_') : "h" + c.H.ToString("0", CultureInfo.InvariantCulture);
-                idx[go.AddOption(new LocalizeStringPair(key, key))] = c;
+                string key = steel ? c.Name.Replace("2L ", "DoubleAngle").Replace('.', '_') : "h" + c.H.ToString("0", CultureInfo.InvariantCulture);
+                idx[go.AddOption(Opt(key, key))] = c;
             }
             go.AddOption(Back());
             var r = go.Get();

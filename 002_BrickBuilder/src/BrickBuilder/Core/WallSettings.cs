@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
+using System.Reflection;
 
 namespace BrickBuilder.Core;
 
@@ -51,7 +53,7 @@ public sealed class WallSettings
         CoursePlanCount = Math.Clamp(CoursePlanCount, 0, 50);
         if (!HeadersPossible && !IsStretcherOnly(Bond)) Bond = BondType.Stretcher;
         var allowed = AllowedThickness(Bond);
-        if (Array.IndexOf(allowed, Thickness) < 0) Thickness = Array.IndexOf(allowed, 2) >= 0 ? 2 : allowed[0];
+        if (!allowed.Contains(Thickness)) Thickness = allowed.Contains(2) ? 2 : allowed[0];
         if (HeaderEvery != 4 && HeaderEvery != 8) HeaderEvery = 6;
         if (WildSeed < 1) WildSeed = 1;
     }
@@ -67,55 +69,25 @@ public sealed class WallSettings
 
     // ------------------------------------------------------------ storing ---
 
-    private static string D(double v) => v.ToString("R", IC);
+    private static IEnumerable<FieldInfo> Stored() => typeof(WallSettings).GetFields().Where(f => f.Name != nameof(Flip));
 
     /// <summary>Every stored value (defaults included), invariant culture, enums by name.</summary>
-    public Dictionary<string, string> ToMap() => new()
-    {
-        ["FormatName"] = FormatName, ["L"] = D(L), ["W"] = D(W), ["H"] = D(H),
-        ["HeadJoint"] = D(HeadJoint), ["BedJoint"] = D(BedJoint),
-        ["Bond"] = Bond.ToString(), ["Thickness"] = Thickness.ToString(IC), ["Offset"] = Offset.ToString(),
-        ["HeaderEvery"] = HeaderEvery.ToString(IC), ["WildSeed"] = WildSeed.ToString(IC),
-        ["SwapCourses"] = SwapCourses.ToString(), ["Edge"] = Edge.ToString(),
-        ["HeightMm"] = D(HeightMm), ["MitreBelowDeg"] = D(MitreBelowDeg), ["Output"] = Output.ToString(),
-        ["Mortar"] = Mortar.ToString(), ["MortarRecess"] = D(MortarRecess),
-        ["CoursePlans"] = CoursePlans.ToString(), ["CoursePlanCount"] = CoursePlanCount.ToString(IC),
-        ["Group"] = Group.ToString(),
-    };
+    public Dictionary<string, string> ToMap() => Stored().ToDictionary(f => f.Name, f => Convert.ToString(f.GetValue(this), IC)!);
 
     /// <summary>Reads the keys present; missing keys and values that do not parse keep the current value.</summary>
     public void FromMap(Dictionary<string, string> m)
     {
-        if (m.TryGetValue("FormatName", out var name) && !string.IsNullOrEmpty(name)) FormatName = name;
-        Num(m, "L", ref L); Num(m, "W", ref W); Num(m, "H", ref H);
-        Num(m, "HeadJoint", ref HeadJoint); Num(m, "BedJoint", ref BedJoint);
-        Enm(m, "Bond", ref Bond); Int(m, "Thickness", ref Thickness); Enm(m, "Offset", ref Offset);
-        Int(m, "HeaderEvery", ref HeaderEvery); Int(m, "WildSeed", ref WildSeed);
-        Bool(m, "SwapCourses", ref SwapCourses); Enm(m, "Edge", ref Edge);
-        Num(m, "HeightMm", ref HeightMm); Num(m, "MitreBelowDeg", ref MitreBelowDeg); Enm(m, "Output", ref Output);
-        Bool(m, "Mortar", ref Mortar); Num(m, "MortarRecess", ref MortarRecess);
-        Bool(m, "CoursePlans", ref CoursePlans); Int(m, "CoursePlanCount", ref CoursePlanCount);
-        Bool(m, "Group", ref Group);
-    }
-
-    private static void Num(Dictionary<string, string> m, string k, ref double x)
-    {
-        if (m.TryGetValue(k, out var v) && double.TryParse(v, NumberStyles.Float, IC, out double d) && double.IsFinite(d)) x = d;
-    }
-
-    private static void Int(Dictionary<string, string> m, string k, ref int x)
-    {
-        if (m.TryGetValue(k, out var v) && int.TryParse(v, NumberStyles.Integer, IC, out int i)) x = i;
-    }
-
-    private static void Bool(Dictionary<string, string> m, string k, ref bool x)
-    {
-        if (m.TryGetValue(k, out var v) && bool.TryParse(v, out bool b)) x = b;
-    }
-
-    private static void Enm<T>(Dictionary<string, string> m, string k, ref T x) where T : struct, Enum
-    {
-        if (m.TryGetValue(k, out var v) && Enum.TryParse(v, true, out T e) && Enum.IsDefined(e)) x = e;
+        foreach (var f in Stored())
+        {
+            if (!m.TryGetValue(f.Name, out var v)) continue;
+            var t = f.FieldType;
+            object? x = t == typeof(string) ? (string.IsNullOrEmpty(v) ? null : v)
+                : t.IsEnum ? (Enum.TryParse(t, v, true, out var e) && Enum.IsDefined(t, e!) ? e : null)
+                : t == typeof(double) ? (double.TryParse(v, NumberStyles.Float, IC, out double d) && double.IsFinite(d) ? d : null)
+                : t == typeof(int) ? (int.TryParse(v, NumberStyles.Integer, IC, out int i) ? i : null)
+                : bool.TryParse(v, out bool b) ? b : null;
+            if (x != null) f.SetValue(this, x);
+        }
     }
 
     // ------------------------------------------------------------- bonds ---
