@@ -1,9 +1,10 @@
-// Stand-in for Eto.Forms' UITimer and Clipboard: the timer ticks on a background thread,
-// the clipboard keeps its text in memory.
+// Stand-in for Eto.Forms' UITimer and Clipboard: the timer ticks on a background thread (and once on
+// the host's thread before it prints a panel), the clipboard keeps its text in memory.
 namespace Eto.Forms;
 
 public class UITimer
 {
+    static readonly HashSet<UITimer> s_started = [];
     Timer _timer;
 
     /// Seconds between two Elapsed events.
@@ -15,13 +16,28 @@ public class UITimer
     {
         Stop();
         var period = TimeSpan.FromSeconds(Interval);
-        _timer = new Timer(_ => Elapsed?.Invoke(this, EventArgs.Empty), null, period, period);
+        _timer = new Timer(_ => Tick(), null, period, period);
+        lock (s_started) s_started.Add(this);
     }
 
     public void Stop()
     {
         _timer?.Dispose();
         _timer = null;
+        lock (s_started) s_started.Remove(this);
+    }
+
+    /// Raises Elapsed of each started timer once, on the calling thread.
+    internal static void TickStarted()
+    {
+        UITimer[] started;
+        lock (s_started) started = [.. s_started];
+        foreach (var t in started) t.Tick();
+    }
+
+    void Tick()
+    {
+        lock (this) Elapsed?.Invoke(this, EventArgs.Empty);
     }
 }
 

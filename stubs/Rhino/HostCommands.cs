@@ -1,5 +1,5 @@
 // Stands in for Rhino's own commands, only to make input and to look at results:
-// Polyline, Arc, Box, Sun, View, List, Exit (syntax in shared/DESIGN.md and the README).
+// Polyline, Arc, Box, Sun, View, List, Panel, Exit (syntax in shared/DESIGN.md and the README).
 using System.Globalization;
 using Rhino;
 using Rhino.Commands;
@@ -159,6 +159,25 @@ class ListCommand : Command
             box.Union(g.GetBoundingBox(true));
         }
         return box;
+    }
+}
+
+/// Panel NAME – prints the open panel registered under that caption, then takes typed clicks until Enter.
+class PanelCommand : Command
+{
+    public override string EnglishName => "Panel";
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+    {
+        var name = RhinoHost.Ask("Panel");
+        if (string.IsNullOrEmpty(name)) return Result.Cancel;
+        var (panel, caption) = Rhino.UI.Panels.Find(name);
+        if (panel == null)
+        {
+            RhinoApp.WriteLine($"No open panel \"{name}\": the plug-in's …Panel command opens it.");
+            return Result.Nothing;
+        }
+        TypedClicks.Panel(panel, caption);
+        return Result.Success;
     }
 }
 

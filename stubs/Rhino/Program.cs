@@ -8,12 +8,16 @@ RhinoHost.Run(Console.In);
 
 namespace RhinoConsole
 {
-    /// The host's start, also for the tests: a new model with the host's own commands and the plug-ins.
+    /// The host's start, also for the tests: a new model with the host's own commands and the plug-ins;
+    /// a dialog shown from then on takes typed clicks.
     public static class Host
     {
         public static readonly string[] PlugIns = { "TrussBuilder", "BrickBuilder", "VectorView" };
 
-        public static RhinoDoc Start() =>
-            RhinoHost.Start([typeof(Host).Assembly, .. PlugIns.Select(name => Assembly.Load(name))]);
+        public static RhinoDoc Start()
+        {
+            Eto.Forms.Dialog.Typed = TypedClicks.Dialog;
+            return RhinoHost.Start([typeof(Host).Assembly, .. PlugIns.Select(name => Assembly.Load(name))]);
+        }
     }
 }

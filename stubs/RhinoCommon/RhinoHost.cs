@@ -17,6 +17,7 @@ internal static class RhinoHost
     static TextReader input;
     static bool terminal;
     static bool exit;
+    static int drained;   // how often the typed words ran out
 
     /// Starts a new model (millimetres, tolerance 0.001) as the active document, loads each assembly
     /// as Rhino loads a plug-in, then raises RhinoApp.Idle once.
@@ -66,9 +67,9 @@ internal static class RhinoHost
     internal static void RunScript(string script)
     {
         var list = Split(script);
-        int rest = words.Count;
+        int rest = words.Count, d = drained;
         for (int i = list.Count - 1; i >= 0; i--) words.AddFirst(list[i]);
-        while (!exit && words.Count > rest)
+        while (!exit && words.Count > rest && drained == d)   // the script's words and all behind them taken: done
         {
             var word = Ask("Command");
             if (!string.IsNullOrEmpty(word)) Execute(word);
@@ -107,6 +108,7 @@ internal static class RhinoHost
 
     static string Next()
     {
+        if (words.Count == 0) drained++;
         while (words.Count == 0)
         {
             var line = input?.ReadLine();

@@ -25,6 +25,11 @@ public static class Panels
     public static void RegisterPanel(PlugIn plugIn, Type type, string caption, Assembly iconAssembly, string iconResourceId, PanelType panelType) =>
         registered[type.GUID] = (type, caption);
 
+    /// The open panel registered with this caption (matched without regard to case), and its caption.
+    internal static (Eto.Forms.Panel Panel, string Caption) Find(string caption) => registered
+        .Where(r => string.Equals(r.Value.Caption, caption, StringComparison.OrdinalIgnoreCase) && Open.ContainsKey(r.Key))
+        .Select(r => (Open[r.Key], r.Value.Caption)).FirstOrDefault();
+
     /// The host docks nothing: the panel opens as by OpenPanel.
     public static bool OpenPanelAsSibling(Guid panelId, Guid siblingPanelId, bool makeSelectedPanel) => Show(panelId);
 
