@@ -17,7 +17,7 @@ public class Dialog : Window
     /// Set by Close: the shown dialog is done.
     internal bool Closed { get; private protected set; }
 
-    /// Headless, nobody clicks in a modal dialog: the tests get each one here once it is shown.
+    /// The tests get each dialog here first, once it is shown.
     internal static Action<Dialog> Shown;
 
     /// The host (stubs/Rhino) takes typed clicks here in a shown dialog still open after the tests' hook.
