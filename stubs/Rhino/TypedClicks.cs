@@ -98,9 +98,9 @@ static class TypedClicks
         if (c is CheckBox or Expander) return true;
         var value = RhinoHost.Ask(name);
         if (value == null) return false;
-        int item = c is DropDown d ? d.Items.ToList().FindIndex(i => i.Text.StartsWith(value, StringComparison.OrdinalIgnoreCase)) : -1;
         var rgb = value.Split(',');
-        if (c is DropDown dropDown && item >= 0) dropDown.SelectedIndex = item;
+        if (c is DropDown d && d.Items.ToList().FindIndex(i => i.Text.StartsWith(value, StringComparison.OrdinalIgnoreCase)) is var item and >= 0)
+            d.SelectedIndex = item;
         else if (c is NumericStepper n && RhinoHost.TryNumber(value, out var number)) n.Value = number;
         else if (c is ColorPicker p && rgb.Length == 3 && byte.TryParse(rgb[0], out var r) && byte.TryParse(rgb[1], out var g) && byte.TryParse(rgb[2], out var b))
             p.Value = Color.FromArgb(r, g, b);
