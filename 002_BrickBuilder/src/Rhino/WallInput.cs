@@ -102,8 +102,10 @@ namespace BrickBuilder.RhinoUI
         /// <summary>Applies a new scale override and rebuilds the path.</summary>
         public void SetScale(double scale)
         {
+            double old = K;
             Scale = scale > 0 ? scale : 1;
             Rebuild();
+            ExtentMm *= K / old;
         }
 
         private static V2 Map(Plane pl, Point3d p, double k)
@@ -133,7 +135,7 @@ namespace BrickBuilder.RhinoUI
                 {
                     V2 c0 = Map(pl, a.Center, k);
                     V2 s = Map(pl, seg.PointAtStart, k);
-                    V2 md = Map(pl, seg.PointAt(seg.Domain.Mid), k);
+                    V2 md = Map(pl, seg.PointAt(seg.Domain.ParameterAt(0.25)), k);
                     double r = (s - c0).Length;
                     double start = Math.Atan2(s.Y - c0.Y, s.X - c0.X);
                     double sweep = V2.Cross(s - c0, md - c0) >= 0 ? 1 : -1;

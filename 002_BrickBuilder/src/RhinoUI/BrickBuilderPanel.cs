@@ -142,13 +142,12 @@ namespace BrickBuilder.RhinoUI
       Content = scroll;
 
       Action changed = delegate { _dirty = true; };
-      BrickBuilderPlugin.SettingsChanged += changed;
 
       // Settings may change elsewhere, so the numbers must follow. Poll cheaply.
       _timer = new UITimer { Interval = 1.0 };
       _timer.Elapsed += delegate { Refresh(); };
 
-      LoadComplete += delegate { LoadControls(); Refresh(); _timer.Start(); };
+      LoadComplete += delegate { BrickBuilderPlugin.SettingsChanged += changed; LoadControls(); Refresh(); _timer.Start(); };
       UnLoad += delegate { _timer.Stop(); BrickBuilderPlugin.SettingsChanged -= changed; };
     }
 

@@ -154,7 +154,7 @@ namespace VectorView
                 {
                     var meshes = Mesh.CreateFromBrep(bf.DuplicateFace(false), _mp);
                     if (meshes == null) { Skipped++; continue; }
-                    foreach (var m in meshes) AddMeshFaces(m, patch, false);
+                    foreach (var m in meshes) AddMeshFaces(m, patch, false, flip);
                 }
             }
         }
@@ -173,7 +173,7 @@ namespace VectorView
             foreach (var m in pieces) AddMeshFaces(m, NextPatch(), false);
         }
 
-        private void AddMeshFaces(Mesh mesh, int patch, bool solid)
+        private void AddMeshFaces(Mesh mesh, int patch, bool solid, bool flip = false)
         {
             mesh.Faces.ConvertQuadsToTriangles();
             mesh.FaceNormals.ComputeFaceNormals();
@@ -185,6 +185,7 @@ namespace VectorView
                 var fn = mesh.FaceNormals[i];
                 var n = new V3(fn.X, fn.Y, fn.Z);
                 if (n.Dot(n) < 1e-18) continue;
+                if (flip) n = -n;
                 Track(pts);
                 Faces.Add(new Face(pts, null, n, patch, solid));
             }

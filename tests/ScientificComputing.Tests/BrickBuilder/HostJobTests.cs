@@ -118,6 +118,12 @@ public class HostJobTests
             Assert.All(On("Bricks"), b => Assert.IsType<Extrusion>(b.Geometry));
             Assert.NotEmpty(On("Mortar"));
 
+            panel.TriggerUnLoad();                                                                 // hidden and shown again, the controls
+            panel.TriggerLoad();                                                                   // follow a run's settings
+            Run("BrickBuilder c _Enter _Enter NF _Enter _Enter _Enter _Enter");
+            Eto.Forms.UITimer.TickStarted();
+            Assert.Equal(0, After<DropDown>(all, "Format").SelectedIndex);
+
             var last = After<Label>(all, "LAST WALL");                                             // the panel polls once a second
             string shown = string.Join("\n", Plugin.LastReport.Skip(1));
             for (int i = 0; i < 40 && last.Text != shown; i++) Thread.Sleep(100);
@@ -179,6 +185,10 @@ public class HostJobTests
         var box = Box(Bricks());                                                                   // on the curve, in model units
         Assert.Equal(new[] { 0, 0, 0.0123, 2.49, 0.24, 0.1666 },
             new[] { box.Min.X, box.Min.Y, box.Min.Z, box.Max.X, box.Max.Y, box.Max.Z }.Select(v => Math.Round(v, 9)));
+
+        var input = WallInput.FromCurve((Curve)doc.Objects.All.First(o => o.Attributes.Name == "c").Geometry, doc, out _);   // the extent follows the scale
+        input.SetScale(1000);
+        Assert.Equal(input.LengthMm, input.ExtentMm, 6);
     }
 
     // headers need two widths plus a joint to make one length; else only stretcher-only bonds are offered

@@ -102,6 +102,13 @@ public class DesignFigureTests
         Assert.Contains(Report.Lines(r), l => l.StartsWith(FormattableString.Invariant($"Timber volume approx. {m3:0.00} m³")));
     }
 
+    [Fact]
+    public void An_inactive_timber_member_is_checked_without_its_force_as_in_steel()
+    {
+        var d = new Demand { N = -300, LIn = 2, LOut = 2, Inactive = true };
+        Assert.Equal(0, TimberDesign.MemberUtil(TimberMat.Get(TimberGrade.GL24h), 0.9, 100, 200, d, 100 * 200));
+    }
+
     // 24 x 18 m, light roof; depth and modules as the wizard recommends them (the other two
     // combinations run through the wizard in HostJobTests)
     [Theory]

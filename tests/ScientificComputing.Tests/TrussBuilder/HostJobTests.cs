@@ -95,6 +95,20 @@ public class HostJobTests
     }
 
     [Theory]
+    [InlineData("SteelTruss", "HEA140")]
+    [InlineData("TimberTruss", "h240")]
+    public void BackToTheMaterialStepKeepsAHandPickedSectionUnlessTheBracingChanges(string kind, string section)
+    {
+        RhinoConsole.Host.Start();
+        Panel.TriggerUnLoad();
+        string toMaterial = "TrussBuilder " + kind + " span _Enter _Enter _Enter _Enter _Enter _Enter TopChord " + section + " Back ";
+        Run(Line + toMaterial + "_Enter _Enter _Enter");
+        Assert.Contains(TrussBuilderPlugin.LastReport, l => l.StartsWith("Top chord") && l.EndsWith("(manual)"));
+        Run(toMaterial + "TopChordHeldAt _Enter _Enter _Enter");
+        Assert.DoesNotContain(TrussBuilderPlugin.LastReport, l => l.EndsWith("(manual)"));
+    }
+
+    [Theory]
     [InlineData("roof _Enter _Enter _Enter _Enter _Enter _Enter _Enter Detail AxesOnly _Enter", "offset (pyramids), supports: all edge nodes", "36.1")]
     [InlineData("DrawRectangle 0,0,0 24000,18000,0 2.2 _Enter OrthogonalGrid _Enter 1.6 _Enter FourCorners _Enter _Enter _Enter _Enter _Enter",
         "orthogonal grid, supports: 4 corners", "63.6")]

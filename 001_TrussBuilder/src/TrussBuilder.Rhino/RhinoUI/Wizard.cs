@@ -56,7 +56,7 @@ namespace TrussBuilder.RhinoUI
                     doc.Views.Redraw();
                     Nav nav = steps[i]();
                     if (nav == Nav.Cancel) return Rhino.Commands.Result.Cancel;
-                    if (nav == Nav.Back) { i = Math.Max(0, i - 1); continue; }
+                    if (nav == Nav.Back) { i = Math.Max(first, i - 1); continue; }
                     i++;
                 }
             }
@@ -229,7 +229,7 @@ namespace TrussBuilder.RhinoUI
             lastSignature = sig;
             var copies = withCopies ? CopyOffsets() : null;
             try { topo = TopologyBuilder.Build(s, cf.Stations(s.Panels)); }
-            catch { topo = null; }
+            catch { topo = null; design = null; }
             if (topo == null) { conduit.Set(null, null, null); conduit.Caption = null; doc.Views.Redraw(); return; }
             try { design = Designer.Run(s, topo); }
             catch (Exception ex) { design = new DesignResult { Error = ex.Message }; }
@@ -636,7 +636,7 @@ namespace TrussBuilder.RhinoUI
                     int iHelp = go.AddOption(HelpOpt());
                     int iBack = go.AddOption(Back());
                     var r = go.Get();
-                    bool flags = s.EqualChords != eqToggle.CurrentValue || (s.Bracing != LateralBracing.EverySecondNode) != bracToggle.CurrentValue;
+                    bool flags = s.EqualChords != eqToggle.CurrentValue || (s.Bracing == LateralBracing.EverySecondNode) != bracToggle.CurrentValue;
                     s.EqualChords = eqToggle.CurrentValue; s.Bracing = bracToggle.CurrentValue ? LateralBracing.EverySecondNode : LateralBracing.EveryNode;
                     if (flags) ClearOverrides();
                     if (r == GetResult.Cancel) return Nav.Cancel;
@@ -668,7 +668,7 @@ namespace TrussBuilder.RhinoUI
                     int iHelp = go.AddOption(HelpOpt());
                     int iBack = go.AddOption(Back());
                     var r = go.Get();
-                    bool flags = s.EqualChords != eqToggle.CurrentValue || (s.Bracing != LateralBracing.EverySecondNode) != bracToggle.CurrentValue;
+                    bool flags = s.EqualChords != eqToggle.CurrentValue || (s.Bracing == LateralBracing.EverySecondNode) != bracToggle.CurrentValue;
                     s.EqualChords = eqToggle.CurrentValue; s.Bracing = bracToggle.CurrentValue ? LateralBracing.EverySecondNode : LateralBracing.EveryNode;
                     if (flags) ClearOverrides();
                     if (r == GetResult.Cancel) return Nav.Cancel;
@@ -952,7 +952,7 @@ Loc.T("Detail\n• AxesOnly – system lines only\n• Members – solid members
             if (sig == lastSignature) { doc.Views.Redraw(); return; }
             lastSignature = sig;
             try { stopo = SpaceBuilder.Build(s, rf.LxM, rf.LyM); }
-            catch { stopo = null; }
+            catch { stopo = null; design = null; }
             if (stopo == null) { conduit.Set(null, null, null); doc.Views.Redraw(); return; }
             try { design = SpaceDesigner.Run(s, stopo); }
             catch (Exception ex) { design = new DesignResult { Error = ex.Message }; }

@@ -127,7 +127,7 @@ public static class TimberDesign
     /// slenderness limits 250 (tension) and 150 (compression).</summary>
     public static double MemberUtil(TimberMat m, double kmod, double b, double h, Demand d, double aNet)
     {
-        double A = b * h, N = d.N;
+        double A = b * h, N = d.Inactive ? 0 : d.N;
         double fc = kmod * m.Fc0k / 1.3, ft = kmod * m.Ft0k / 1.3;
         double lamIn = d.LIn * 1000 / (h / System.Math.Sqrt(12));    // in-plane, about the depth
         double lamOut = d.LOut * 1000 / (b / System.Math.Sqrt(12));  // out-of-plane, about the width
