@@ -102,10 +102,10 @@ public class VectorViewPlugIn : PlugIn
         double sinceStart;
         try { sinceStart = (DateTime.Now - Process.GetCurrentProcess().StartTime).TotalSeconds; }
         catch { sinceStart = 0; }
-        var firstLoad = sinceStart > 60;     // Rhino was already running when the plug-in loaded
+        var alreadyRunning = sinceStart > 60;     // Rhino was already running when the plug-in loaded
 
         var what = string.IsNullOrEmpty(previous) ? "installed" : "updated";
-        var message = firstLoad
+        var message = alreadyRunning
             ? $"VectorView {version} (Example Studio by Jordan Sample) was {what} successfully.\n\n" +
               "Please restart Rhino once to finish the installation.\n\n" +
               "After the restart: switch to an isometric view and type VectorView."
