@@ -116,7 +116,7 @@ namespace VectorView
                             failedHatches++;
                             hs = Hatch.Create(new List<Curve> { outer }, pattern, 0, 1, tol);
                         }
-                        if (hs != null) foreach (var h in hs) At(doc.Objects.AddHatch(h, attr), ids);
+                        if (hs != null) foreach (var h in hs) AddId(doc.Objects.AddHatch(h, attr), ids);
                     }
                 }
             }
@@ -125,8 +125,8 @@ namespace VectorView
             foreach (var poly in r.Faces)
             {
                 var c = Ring(poly.Outer, xf);
-                if (c != null) At(doc.Objects.AddCurve(c, la), ids);
-                foreach (var h in poly.Holes) { var hc = Ring(h, xf); if (hc != null) At(doc.Objects.AddCurve(hc, la), ids); }
+                if (c != null) AddId(doc.Objects.AddCurve(c, la), ids);
+                foreach (var h in poly.Holes) { var hc = Ring(h, xf); if (hc != null) AddId(doc.Objects.AddCurve(hc, la), ids); }
             }
 
             if (s.ShadowOutlines)
@@ -135,8 +135,8 @@ namespace VectorView
                 foreach (var poly in r.Shadows)
                 {
                     var c = Ring(poly.Outer, xf);
-                    if (c != null) At(doc.Objects.AddCurve(c, sa), ids);
-                    foreach (var h in poly.Holes) { var hc = Ring(h, xf); if (hc != null) At(doc.Objects.AddCurve(hc, sa), ids); }
+                    if (c != null) AddId(doc.Objects.AddCurve(c, sa), ids);
+                    foreach (var h in poly.Holes) { var hc = Ring(h, xf); if (hc != null) AddId(doc.Objects.AddCurve(hc, sa), ids); }
                 }
             }
 
@@ -146,7 +146,7 @@ namespace VectorView
                 if (poly.Count < 2) continue;
                 var pl = new Polyline(poly.Count);
                 foreach (var q in poly) pl.Add(xf(q.x, q.y));
-                At(doc.Objects.AddPolyline(pl, ca), ids);
+                AddId(doc.Objects.AddPolyline(pl, ca), ids);
             }
             return ids;
         }
@@ -189,6 +189,6 @@ namespace VectorView
             finally { tmp?.Dispose(); }
         }
 
-        private static void At(Guid g, List<Guid> ids) { if (g != Guid.Empty) ids.Add(g); }
+        private static void AddId(Guid g, List<Guid> ids) { if (g != Guid.Empty) ids.Add(g); }
     }
 }
