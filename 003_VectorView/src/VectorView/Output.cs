@@ -167,8 +167,7 @@ namespace VectorView
                 tmp.ModelUnitSystem = UnitSystem.Millimeters;
                 tmp.ModelAbsoluteTolerance = 0.01;
                 var layers = FlatLayers(tmp, s);
-                int failed;
-                var ids = Write(tmp, r, xfMm, layers, s, 0.01, out failed);
+                var ids = Write(tmp, r, xfMm, layers, s, 0.01, out _);
                 count = ids.Count;
 
                 var opt = new FileDwgWriteOptions();

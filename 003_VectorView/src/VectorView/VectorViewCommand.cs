@@ -46,7 +46,7 @@ namespace VectorView
             var camDir = V(vp.CameraDirection);
             var camX = V(vp.CameraX);
             var camY = V(vp.CameraY);
-            var sunDir = SunDirection(doc, out double altitude);
+            var sunDir = SunDirection(doc, out _);
 
             // --- collect: all visible objects + ground plate (never toggles visibility) ---
             var groundId = ground.Id;
