@@ -57,7 +57,7 @@ namespace BrickBuilder.RhinoUI
             WallPath path = w.PathLeft;
             double len = path.Length;
             int count = Math.Max(1, Math.Min(8, (int)(len / 1500)));
-            double herad = Math.Min(400, len / 6);
+            double arrowLength = Math.Min(400, len / 6);
             double s = 0; int idx = 0;
             for (int i = 0; i < count; i++)
             {
@@ -66,14 +66,14 @@ namespace BrickBuilder.RhinoUI
                 Elem e = path.Elems[idx];
                 double o = Math.Max(0, Math.Min(e.Length, ss - s));
                 V2 p = e.PointAt(o), nrm = e.NormalAt(o);
-                Point3d press = w.ToWorld(p, 0);
-                Point3d tip = w.ToWorld(p + nrm * herad, 0);
-                arrows.Add(new Line(press, tip));
+                Point3d tail = w.ToWorld(p, 0);
+                Point3d tip = w.ToWorld(p + nrm * arrowLength, 0);
+                arrows.Add(new Line(tail, tip));
                 // arrow head
-                V2 headbase = p + nrm * herad;
+                V2 headbase = p + nrm * arrowLength;
                 V2 tangent = e.TangentAt(o);
-                arrows.Add(new Line(tip, w.ToWorld(headbase - nrm * (herad * 0.30) + tangent * (herad * 0.20), 0)));
-                arrows.Add(new Line(tip, w.ToWorld(headbase - nrm * (herad * 0.30) - tangent * (herad * 0.20), 0)));
+                arrows.Add(new Line(tip, w.ToWorld(headbase - nrm * (arrowLength * 0.30) + tangent * (arrowLength * 0.20), 0)));
+                arrows.Add(new Line(tip, w.ToWorld(headbase - nrm * (arrowLength * 0.30) - tangent * (arrowLength * 0.20), 0)));
             }
         }
 
