@@ -65,10 +65,10 @@ namespace BrickBuilder
             double ageSeconds = 0;
             try { ageSeconds = (DateTime.Now - Process.GetCurrentProcess().StartTime).TotalSeconds; }
             catch { ageSeconds = 0; }
-            bool launchedNow = ageSeconds > 60;
+            bool rhinoAlreadyRunning = ageSeconds > 60;
 
             string verb = string.IsNullOrEmpty(seen) ? "installed" : "updated";
-            var message = launchedNow
+            var message = rhinoAlreadyRunning
                 ? $"BrickBuilder {version} (Stonework by Alex Carter) was {verb} successfully.\n\n" +
                   "Please restart Rhino once to finish the installation.\n\n" +
                   "After the restart: type BrickBuilder, pick the curve of a wall edge and follow the prompts."

@@ -372,8 +372,8 @@ public sealed class Engine
         if (bond.StartOnly) { L1.NormEnd(l1, r1); return l1; }
         var l2 = L1.Backward(job.PE, job.AnchorE, r0 - 2 * Lf);
         L1.NormEnd(l2, r1);
-        bool mitre = job.PS.Period.Contains(2) && job.PS.Period.Contains(4);
-        return L1.Combine(l1, l2, r0, r1, mid, mitre);
+        bool mixed = job.PS.Period.Contains(2) && job.PS.Period.Contains(4);
+        return L1.Combine(l1, l2, r0, r1, mid, mixed);
     }
 
     private List<Seg1> LoopLayout(BandJob job, double seam)

@@ -208,14 +208,14 @@ namespace BrickBuilder.RhinoUI
     private static string ThicknessLabel(int n, WallSettings s)
     {
       var tmp = s.Clone(); tmp.Thickness = n;
-      string when = (WallSettings.IsStretcherOnly(tmp.Bond) ? tmp.W : (n * tmp.Module) - tmp.HeadJoint)
+      string thickness = (WallSettings.IsStretcherOnly(tmp.Bond) ? tmp.W : (n * tmp.Module) - tmp.HeadJoint)
         .ToString("0.#", IC);
       switch (n)
       {
-        case 1: return "Half brick – " + when + " mm";
-        case 2: return "One brick – " + when + " mm";
-        case 3: return "1½ bricks – " + when + " mm";
-        default: return "Two bricks – " + when + " mm";
+        case 1: return "Half brick – " + thickness + " mm";
+        case 2: return "One brick – " + thickness + " mm";
+        case 3: return "1½ bricks – " + thickness + " mm";
+        default: return "Two bricks – " + thickness + " mm";
       }
     }
 

@@ -43,13 +43,13 @@ namespace BrickBuilder.RhinoUI
                 Guid gid = Guid.Empty;
                 // Block instance for rectangular bricks (light even for thousands of bricks)
                 if (s.Output == BrickBuilder.Core.OutputKind.Blocks && p.TryGetRect(
-                        out var pos, out var len, out double lx, out double ly))
+                        out var pos, out var xDir, out double lx, out double ly))
                 {
                     int idef = BlockFor(lx, ly, p.Z1 - p.Z0, p.Kind);
                     if (idef >= 0)
                     {
                         Point3d o = w.ToWorld(pos, p.Z0);
-                        Vector3d x = w.DirToWorld(len), y = w.DirToWorld(len.Left);
+                        Vector3d x = w.DirToWorld(xDir), y = w.DirToWorld(xDir.Left);
                         var plane = new Plane(o, x, y);
                         var xform = Transform.PlaneToPlane(Plane.WorldXY, plane);
                         gid = doc.Objects.AddInstanceObject(idef, xform, attr);
@@ -143,7 +143,7 @@ namespace BrickBuilder.RhinoUI
             }
             if (curves.Count == 0) return;
 
-            double recess = res.TopZ - s.MortarRecess;
+            double mortarHeight = res.TopZ - s.MortarRecess;
             try
             {
                 var faces = Brep.CreatePlanarBreps(curves, tol);
@@ -151,7 +151,7 @@ namespace BrickBuilder.RhinoUI
                 foreach (var face in faces)
                 {
                     var near = face.Faces[0].PointAt(face.Faces[0].Domain(0).Mid, face.Faces[0].Domain(1).Mid);
-                    var axis = new LineCurve(near, near + w.Plane.ZAxis * (recess / w.K));
+                    var axis = new LineCurve(near, near + w.Plane.ZAxis * (mortarHeight / w.K));
                     var b = face.Faces[0].CreateExtrusion(axis, true);
                     if (b == null) continue;
                     var attr = new ObjectAttributes { LayerIndex = lMortar };
