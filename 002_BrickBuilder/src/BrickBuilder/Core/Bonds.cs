@@ -53,7 +53,7 @@ public static class Bonds
     /// </summary>
     private static BondDef Stretcher(StretcherOffset off)
     {
-        if (off == 0)
+        if (off == StretcherOffset.Half)
         {
             var d = new BondDef();
             { d.TargetOverlapQ = 2.0; d.States = new[] {
@@ -173,7 +173,7 @@ public static class Bonds
         switch (s.Bond)
         {
             case BondType.Stretcher: return Stretcher(StretcherOffset.Half);
-            case BondType.RakingStretcher: return Stretcher(s.Offset == 0 ? StretcherOffset.Quarter : s.Offset);
+            case BondType.RakingStretcher: return Stretcher(s.Offset == StretcherOffset.Half ? StretcherOffset.Quarter : s.Offset);
             case BondType.Silesian: return HeaderBetween(n, new[] { 4.0, 4.0, 4.0, 2.0 }, "Silesian course");
             case BondType.American: return American(n, s.HeaderEvery);
             case BondType.Wild: { var b = HeaderBetween(n, new[] { 4.0, 2.0 }, "Wild course"); b.Wild = true; return b; }
