@@ -677,13 +677,12 @@ public sealed class Engine
         if (P.Closed) { outer.Add(A); outer.Add(B); }
         else
         {
-            var a = A; var b = B;
             // inset the end faces
             V2 t0 = P.Elems[0].StartTangent, t1 = P.Elems[^1].EndTangent;
-            a[0] += t0 * endInset; b[0] += t0 * endInset;
-            a[^1] -= t1 * endInset; b[^1] -= t1 * endInset;
-            var poly = new List<V2>(a);
-            for (int i = b.Count - 1; i >= 0; i--) poly.Add(b[i]);
+            A[0] += t0 * endInset; B[0] += t0 * endInset;
+            A[^1] -= t1 * endInset; B[^1] -= t1 * endInset;
+            var poly = new List<V2>(A);
+            for (int i = B.Count - 1; i >= 0; i--) poly.Add(B[i]);
             outer.Add(poly);
         }
         return outer;

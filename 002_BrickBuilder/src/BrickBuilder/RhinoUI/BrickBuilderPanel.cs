@@ -74,8 +74,8 @@ namespace BrickBuilder.RhinoUI
 
       _format.SelectedIndexChanged += delegate { Save(fmt: true); };
       _bondDd.SelectedIndexChanged += delegate { Save(bondChanged: true); };
-      foreach (Control c in new Control[] { _thick, _offset, _edge, _output, _every })
-        ((DropDown)c).SelectedIndexChanged += delegate { Save(); };
+      foreach (DropDown c in new[] { _thick, _offset, _edge, _output, _every })
+        c.SelectedIndexChanged += delegate { Save(); };
       foreach (NumericStepper n in new[] { _head, _bed, _recess, _seed })
         n.ValueChanged += delegate { Save(); };
       _mortar.CheckedChanged += delegate { Save(); };
@@ -207,8 +207,7 @@ namespace BrickBuilder.RhinoUI
 
     private static string ThicknessLabel(int n, WallSettings s)
     {
-      var tmp = s.Clone(); tmp.Thickness = n;
-      string thickness = (WallSettings.IsStretcherOnly(tmp.Bond) ? tmp.W : (n * tmp.Module) - tmp.HeadJoint)
+      string thickness = (WallSettings.IsStretcherOnly(s.Bond) ? s.W : (n * s.Module) - s.HeadJoint)
         .ToString("0.#", IC);
       switch (n)
       {

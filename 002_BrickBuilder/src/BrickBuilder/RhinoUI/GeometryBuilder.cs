@@ -42,7 +42,7 @@ namespace BrickBuilder.RhinoUI
 
                 Guid gid = Guid.Empty;
                 // Block instance for rectangular bricks (light even for thousands of bricks)
-                if (s.Output == BrickBuilder.Core.OutputKind.Blocks && p.TryGetRect(
+                if (s.Output == OutputKind.Blocks && p.TryGetRect(
                         out var pos, out var xDir, out double lx, out double ly))
                 {
                     int idef = BlockFor(lx, ly, p.Z1 - p.Z0, p.Kind);

@@ -91,9 +91,9 @@ namespace BrickBuilder.RhinoUI
             {
                 return "The curve could not be read: " + ex.Message;
             }
-            elems = new List<Elem>(elems.FindAll(e => e.Length > 1e-3));
+            elems = elems.FindAll(e => e.Length > 1e-3);
             if (elems.Count == 0) return "The curve has no length.";
-            Raw = new WallPath(new List<Elem>(elems), Closed);
+            Raw = new WallPath(elems, Closed);
             LengthMm = Raw.Length;
             PathLeft = null;
             return null;
