@@ -2,7 +2,7 @@ using TrussBuilder.Core;
 
 namespace ScientificComputing.Tests.TrussBuilder;
 
-// The figures the help texts document (PanelCatalog): 20 m span, light roof, trusses 5 m apart,
+// The figures the help texts document (PanelHelp): 20 m span, light roof, trusses 5 m apart,
 // steel S235 at depth l/12 with 12 panels, timber GL24h at l/10 with 10 panels, Pratt, parallel chords.
 public class DesignFigureTests
 {
