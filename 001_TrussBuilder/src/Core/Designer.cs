@@ -143,7 +143,7 @@ public static class Designer
             var sQ = SolveCase(t, kaG, trib, r.QLine, swG, 0.0, tOnly);
             if (!sG.Ok || !sQ.Ok) break;
             double fq = steel ? 1.0 : 1.6;
-            double fA = steel ? 1.0 : 1.0 + ld.Psi2 * 0.6;
+            double fA = steel ? 1.0 : 1.0 + ld.Psi2 * TimberMat.Kdef;
 
             double dAbs = 0, dCb = 0;
             for (int i = 0; i < nc; i++)
@@ -347,7 +347,7 @@ public static class Designer
             int g = (int)m.Group;
             if (steel)
             {
-                EA[m.Id] = 210000.0 * sec[g].P.A / 1000.0;
+                EA[m.Id] = SteelMat.E * sec[g].P.A / 1000.0;
                 sw[m.Id] = sec[g].MassPerM * 0.00981 * 1.10;
             }
             else
@@ -392,7 +392,7 @@ public static class Designer
         {
             double a = s2.N[m.Id];
             if (steel || s1 == null) { NGov[m.Id] = a; continue; }
-            double mod = s1.N[m.Id] * kmodQ / 0.60;
+            double mod = s1.N[m.Id] * kmodQ / TimberMat.KmodPermanent;
             NGov[m.Id] = Math.Abs(mod) > Math.Abs(a) ? mod : a;
         }
     }
@@ -531,9 +531,9 @@ public static class Designer
                         j.Type = SteelJointType.GussetBolted;
                         double d = sw.B <= 60 ? 16 : sw.B <= 100 ? 20 : 24;
                         double fv = d == 16 ? 157 : d == 20 ? 245 : 353;
-                        double Rv = 960.0 * fv / 1.25;
-                        double Rt = 1.75 * fu * d * plate / 1.25;
-                        double Rb = 3.5 * fu * d * sw.T / 1.25;
+                        double Rv = 960.0 * fv / SteelMat.GammaM2;
+                        double Rt = 1.75 * fu * d * plate / SteelMat.GammaM2;
+                        double Rb = 3.5 * fu * d * sw.T / SteelMat.GammaM2;
                         double rp = Math.Min(Rv, Math.Min(Rt, Rb)) / 1000.0;
                         j.Bolts = Math.Max(2, (int)Math.Ceiling(Nkn / rp));
                         j.BoltD = d;
@@ -745,7 +745,7 @@ public static class Designer
                 double bNet = Math.Max(20, H - 20 - j.Rows * (j.D + 1));
                 need = Math.Max(need, Math.Abs(N[m.Id]) * 1000 / (j.Plates * bNet * fy));
                 double Rp = j.CapacityKN * 1000 / Math.Max(1, j.Rows * j.Cols) / j.Plates;
-                need = Math.Max(need, Rp * 1.25 / (1.75 * fu * j.D));
+                need = Math.Max(need, Rp * SteelMat.GammaM2 / (1.75 * fu * j.D));
             }
         }
         double pick = plates.FirstOrDefault(p => p >= need - 1e-6);

@@ -108,7 +108,7 @@ public static class SpaceDesigner
         // Schaft je nach Last
         double nMax = r.N.Select(Math.Abs).DefaultIfEmpty(0).Max();
         var rods = SteelCatalog.Get(SteelFamily.Rod);
-        var rod = rods.FirstOrDefault(x => 900 * x.AsThread / 1.25 / 1000.0 >= nMax) ?? rods.Last();
+        var rod = rods.FirstOrDefault(x => 900 * x.AsThread / SteelMat.GammaM2 / 1000.0 >= nMax) ?? rods.Last();
         r.BoltMax = rod.Name;
         r.BallMassKg = BallMass(r.BallDiameter) * nn;
         r.TotalSteelKg = r.Groups.Where(x => x.Present).Sum(x => x.Mass) + r.BallMassKg;
@@ -123,7 +123,7 @@ public static class SpaceDesigner
     }
 
     /// <summary>Masse einer Knotenkugel [kg] aus dem Durchmesser [mm] (70 % einer Vollkugel).</summary>
-    static double BallMass(double dMm) => Math.PI / 6.0 * Math.Pow(dMm / 1000.0, 3) * 7850.0 * 0.7;
+    static double BallMass(double dMm) => Math.PI / 6.0 * Math.Pow(dMm / 1000.0, 3) * SteelMat.Density * 0.7;
 
     /// <summary>Vom Benutzer gewähltes Querschnittsmaß. Stabgruppen sind CHS – andere Typen werden ignoriert.</summary>
     static SteelSection? Override(TrussSettings s, int group)
@@ -164,7 +164,7 @@ public static class SpaceDesigner
 
     static SolveResult3D SolveCase(SpaceTopology t, SteelSection[] sec, double area, double swFactor)
     {
-        var E = t.Members.Select(m => 210_000.0 * sec[(int)m.Group].P.A / 1000.0).ToArray();
+        var E = t.Members.Select(m => SteelMat.E * sec[(int)m.Group].P.A / 1000.0).ToArray();
         var sw = SelfWeight(t, sec);
         var Q = new double[t.Nodes.Count];
         for (int n = 0; n < Q.Length; n++) Q[n] = -area * t.Trib[n] - swFactor * sw[n];

@@ -20,7 +20,7 @@ public sealed class SteelSection
     public SectionProps P;            // mm², mm⁴
     public double AlphaIn, AlphaOut;  // Imperfektionsbeiwerte
 
-    public double MassPerM => P.A * 1e-6 * 7850.0;     // kg/m
+    public double MassPerM => P.A * 1e-6 * SteelMat.Density;     // kg/m
     /// <summary>Querschnittshöhe in der Tragebene [mm].</summary>
     public double DepthInPlane => Shape.Depth;
     /// <summary>Querschnittsbreite quer zur Tragebene [mm].</summary>

@@ -37,7 +37,7 @@ public static class SteelDesign
         if (s.Family == SteelFamily.Rod)
         {
             if (N < -0.05) return double.PositiveInfinity;
-            double nb = System.Math.Min(A * fy / 1.0, 0.9 * s.AsThread * fu / 1.25) / 1000.0;
+            double nb = System.Math.Min(A * fy / SteelMat.GammaM0, 0.9 * s.AsThread * fu / SteelMat.GammaM2) / 1000.0;
             return System.Math.Max(0, N) / nb;
         }
         // slenderness limits: tension ≤ 350, compression ≤ 200.
@@ -46,11 +46,11 @@ public static class SteelDesign
         if (N >= -0.05)
         {
             if (L > 350) return double.PositiveInfinity;
-            return System.Math.Max(0, N) / (A * fy / 1.0 / 1000.0);
+            return System.Math.Max(0, N) / (A * fy / SteelMat.GammaM0 / 1000.0);
         }
         if (!s.CompressionOk(g) || L > 200) return double.PositiveInfinity;
         double ls = 93.9 * SteelMat.Eps(g);
-        double nb2 = System.Math.Min(Chi(ri / ls, s.AlphaIn), Chi(ro / ls, s.AlphaOut)) * A * fy / 1.1 / 1000.0;
+        double nb2 = System.Math.Min(Chi(ri / ls, s.AlphaIn), Chi(ro / ls, s.AlphaOut)) * A * fy / SteelMat.GammaM1 / 1000.0;
         return -N / nb2;
     }
 

@@ -69,7 +69,7 @@ public static class TimberDesign
         double N_kN, double alphaDeg, int maxCols, int plates)
     {
         double alphaRad = alphaDeg * System.Math.PI / 180;   // grain axial (0) → chord (90) per angled node
-        double plateClear = tp + 2;   // slot width per plate ~ plate + 1 mm per side
+        double plateClear = tp + SlotClearance;   // slot width per plate ~ plate + 1 mm per side
         double t1, t2 = 0;
         if (plates == 2)
         {
@@ -103,7 +103,7 @@ public static class TimberDesign
             }
             else
                 fvOnePlane = 2 * FvRkCentralPlate(fh1, t1, d, plateFu);   // 2 shear planes; Fv,Rk is per dowel per EC5 §8.2.3
-            double fvd = kmod * fvOnePlane / 1.3;
+            double fvd = kmod * fvOnePlane / TimberMat.GammaM;
             double kser = 2 * plates * 2 * System.Math.Pow(m.RhoMean, 1.5) * d / 23;
             DowelJoint? rowBest = null;
             for (int c = 1; c <= maxCols; c++)
@@ -121,14 +121,14 @@ public static class TimberDesign
     }
 
     public static double NetWidth(double b, double tp, int plates)
-        => System.Math.Max(10, b - System.Math.Max(1, plates) * (tp + 2));   // net width for the active plates (at least one slot)
+        => System.Math.Max(10, b - System.Math.Max(1, plates) * (tp + SlotClearance));   // net width for the active plates (at least one slot)
 
     /// <summary>Timber member utilization: net-area tension, buckling and net-area compression,
     /// slenderness limits 250 (tension) and 150 (compression).</summary>
     public static double MemberUtil(TimberMat m, double kmod, double b, double h, Demand d, double aNet)
     {
         double A = b * h, N = d.Inactive ? 0 : d.N;
-        double fc = kmod * m.Fc0k / 1.3, ft = kmod * m.Ft0k / 1.3;
+        double fc = kmod * m.Fc0k / TimberMat.GammaM, ft = kmod * m.Ft0k / TimberMat.GammaM;
         double lamIn = d.LIn * 1000 / (h / System.Math.Sqrt(12));    // in-plane, about the depth
         double lamOut = d.LOut * 1000 / (b / System.Math.Sqrt(12));  // out-of-plane, about the width
         double lam = System.Math.Max(lamIn, lamOut);

@@ -700,7 +700,7 @@ public sealed class GeometryBuilder
         double twMm = r.TimberWidth;
         int ly = Math.Max(1, r.PlateCount);
         // Two plates split the timber width into three equal parts.
-        double offsetMm = r.PlateT + 2;
+        double offsetMm = r.PlateT + TimberDesign.SlotClearance;
         double interPlateMm = ly == 2 ? (twMm - 2 * offsetMm) / 3.0 : 0;
         var plateOffs = ly == 2
             ? new[] { -(interPlateMm / 2 + offsetMm / 2) * mm, (interPlateMm / 2 + offsetMm / 2) * mm }

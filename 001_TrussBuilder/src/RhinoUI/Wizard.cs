@@ -404,7 +404,7 @@ namespace TrussBuilder.RhinoUI
         // ---------------- number of panels ----------------
         Nav StepPanels()
         {
-            double defDepth = Span / (s.Material == MaterialKind.Steel ? 12 : 10);
+            double defDepth = Span / RatioDefault;
             int recommended = Math.Max(2, (int)Math.Round(Span / defDepth));
             if (recommended % 2 == 1) recommended++;
             recommended = Math.Max(2, Math.Min(60, recommended));
