@@ -66,7 +66,7 @@ namespace TrussBuilder
             LastResult = r;
             LastReport = report;
             LastIds = ids ?? new List<Guid>();
-            LastDocSerial = (uint)(doc != null ? doc.RuntimeSerialNumber : 0);
+            LastDocSerial = doc != null ? doc.RuntimeSerialNumber : 0;
             LastTime = DateTime.Now;
             LastStamp++;
         }

@@ -51,7 +51,7 @@ public static class Designer
         var sec = new SteelSection[4];
         double width = s.TimberWidth > 0 ? s.TimberWidth : 140;
         var hh = new double[] { 200, 200, 140, 140 };
-        double plateT = steel ? 10 : 10;
+        double plateT = 10;
         TimberMat mat = TimberMat.Get(s.TimberGrade);
 
         for (int g = 0; g < 4; g++)
@@ -769,7 +769,6 @@ public static class Designer
                     }
                 }
             if (webs.Count == 0 || chord == null) continue;
-            var fac = new List<TMember> { chord };
             double fx = 0, fy = 0;
             foreach (var wb in webs)
             {
@@ -779,14 +778,13 @@ public static class Designer
                 fx += N * dx / L;
                 fy += N * dy / L;
             }
-            var ch = fac[0];
-            var o2 = t.Nodes[t.Other(ch, n.Id)];
+            var o2 = t.Nodes[t.Other(chord, n.Id)];
             double dcx = o2.X - n.X, dcy = o2.Y - n.Y, Lc = Math.Sqrt(dcx * dcx + dcy * dcy);
             double Nu = Math.Sqrt(fx * fx + fy * fy);
             double ang = Nu > 1e-9
                 ? Math.Acos(Math.Min(1, Math.Abs((fx * dcx + fy * dcy) / (Nu * Lc)))) * 180 / Math.PI
                 : 0;
-            double h = hh[(int)ch.Group];
+            double h = hh[(int)chord.Group];
             var dj = TimberDesign.Dowels(tm, r.Kmod, b, h, tp, Math.Max(Nu, 1), ang, 10, plates);
             r.ChordNodeDowels[n.Id] = dj;
             if (!dj.Ok)

@@ -605,7 +605,6 @@ public sealed class GeometryBuilder
                 var eu = new Vector2d(info.E * U, info.E * V);       // bar body dir in the node frame
                 var ew = new Vector2d(-eu.Y, eu.X);                  // normal within the truss plane (width direction)
                 double inner, outer;
-                double aTrue = info.AxisCut;
                 if (j.Type == SteelJointType.GussetPinned)
                 {
                     double dr = j.BoltD * mm;
@@ -620,7 +619,7 @@ public sealed class GeometryBuilder
                     outer = info.AxisCut + j.Lc * mm;
                     if (j.Type == SteelJointType.GussetBolted && !preview) AddBolts(bar, info, j, tp);
                 }
-                foreach (double along in new[] { aTrue, outer })
+                foreach (double along in new[] { info.AxisCut, outer })
                     foreach (double s in new double[] { -1, 1 })
                     {
                         var p = new Point2d(eu.X * along + ew.X * inner * s, eu.Y * along + ew.Y * inner * s);

@@ -203,11 +203,9 @@ namespace TrussBuilder.RhinoUI
             };
 
             // Pin the content to the panel width and let it scroll, so nothing is ever cut off.
-            Scrollable scroll = null;
-            TableLayout pinned = main;
-            scroll = new Scrollable
+            var scroll = new Scrollable
             {
-                Content = pinned,
+                Content = main,
                 Border = BorderType.None,
                 ExpandContentWidth = true,
                 ExpandContentHeight = false
@@ -215,7 +213,7 @@ namespace TrussBuilder.RhinoUI
             EventHandler<EventArgs> pin = delegate
             {
                 int w = scroll.ClientSize.Width - 2;
-                if (w > 80 && pinned.Width != w) pinned.Width = w;
+                if (w > 80 && main.Width != w) main.Width = w;
             };
             scroll.SizeChanged += pin;
             scroll.LoadComplete += pin;

@@ -48,7 +48,7 @@ namespace TrussBuilder.RhinoUI
             int first = presetKind.HasValue ? 1 : 0;              // skip the start choice if the kind is already fixed
             try
             {
-                for (int i = first; ; i = i)
+                for (int i = first; ; )
                 {
                     var steps = s.Kind == StructureKind.Space ? spaceSteps : trussSteps;
                     if (i >= steps.Length) break;
