@@ -32,13 +32,13 @@ public static class Designer
         int nm = t.Members.Count, nc = t.Nodes.Count;
         // Buckling lengths: in plane the member length; out of plane the chord panel length
         // (doubled unless fully braced) or the member's own out-of-plane length.
-        var libre = new double[nm];
-        var lpan = new double[nm];
+        var lin = new double[nm];
+        var lout = new double[nm];
         foreach (var m in t.Members)
         {
-            libre[m.Id] = m.Length;
+            lin[m.Id] = m.Length;
             bool chord = m.Group is MemberGroup.TopChord or MemberGroup.BottomChord;
-            lpan[m.Id] = chord ? m.Length * ((s.Bracing == LateralBracing.EveryNode) ? 1d : 2d) : (m.LOut > 0 ? m.LOut : m.Length);
+            lout[m.Id] = chord ? m.Length * ((s.Bracing == LateralBracing.EveryNode) ? 1d : 2d) : (m.LOut > 0 ? m.LOut : m.Length);
         }
 
         // Tension-only rods
@@ -86,7 +86,7 @@ public static class Designer
                 for (int g = 0; g < 4; g++)
                 {
                     if (!r.Groups[g].Present) continue;
-                    var demands = Demands(t, g, ngov, libre, lpan, s2.Active);
+                    var demands = Demands(t, g, ngov, lin, lout, s2.Active);
                     var ranked = SteelDesign.Rank(s.FamilyOf((MemberGroup)g), s.SteelGrade, demands);
                     var pick = Override(s, g) ?? ranked.FirstOrDefault(c => c.Eta <= 1.0)?.Steel
                                ?? ranked.OrderBy(c => double.IsInfinity(c.Eta) ? 1e9 : c.Eta).First().Steel;
@@ -94,7 +94,7 @@ public static class Designer
                 }
 
                 // A hollow web has to fit into a hollow chord – otherwise it could not be welded.
-                changed |= EnforceHollowWidths(s, r, sec, t, ngov, libre, lpan, s2.Active);
+                changed |= EnforceHollowWidths(s, r, sec, t, ngov, lin, lout, s2.Active);
 
                 changed |= EqualizeSteelChords(s, r, sec);
             }
@@ -103,9 +103,9 @@ public static class Designer
                 double bNew = width;
                 double[] hNew;
                 if (!fixedWidth && pass < 3)
-                    bNew = ChooseWidth(s, r, t, mat, plateT, ngov, libre, lpan, out hNew);
+                    bNew = ChooseWidth(s, r, t, mat, plateT, ngov, lin, lout, out hNew);
                 else
-                    hNew = ChooseHeights(s, r, t, mat, width, plateT, ngov, libre, lpan, out _);
+                    hNew = ChooseHeights(s, r, t, mat, width, plateT, ngov, lin, lout, out _);
 
                 if (Math.Abs(bNew - width) > 0.1) { width = bNew; changed = true; }
                 for (int g = 0; g < 4; g++)
@@ -142,13 +142,13 @@ public static class Designer
             var sG = SolveCase(t, kaG, trib, r.GLine, swG, 1.0, tOnly);
             var sQ = SolveCase(t, kaG, trib, r.QLine, swG, 0.0, tOnly);
             if (!sG.Ok || !sQ.Ok) break;
-            double fq = steel ? 1.0 : 1.6;
-            double fA = steel ? 1.0 : 1.0 + ld.Psi2 * TimberMat.Kdef;
+            double fG = steel ? 1.0 : 1.6;
+            double fQ = steel ? 1.0 : 1.0 + ld.Psi2 * TimberMat.Kdef;
 
             double dAbs = 0, dCb = 0;
             for (int i = 0; i < nc; i++)
             {
-                dAbs = Math.Max(dAbs, -(sG.U[2 * i + 1] * fq + sQ.U[2 * i + 1] * fA) * 1000);
+                dAbs = Math.Max(dAbs, -(sG.U[2 * i + 1] * fG + sQ.U[2 * i + 1] * fQ) * 1000);
                 dCb = Math.Max(dCb, -sG.U[2 * i + 1] * 1000);
             }
             r.Deflection = dAbs; r.Camber = dCb;
@@ -169,7 +169,7 @@ public static class Designer
             for (int g = 0; g < 4; g++)
             {
                 if (!r.Groups[g].Present) continue;
-                var demands = Demands(t, g, ngov, libre, lpan, s2x.Active);
+                var demands = Demands(t, g, ngov, lin, lout, s2x.Active);
                 if (steel)
                 {
                     if (Override(s, g) != null) continue;
@@ -182,7 +182,7 @@ public static class Designer
                 else
                 {
                     if (TryTimberOverride(s, g, out _)) continue;
-                    var cands = HeightCandidates(s, r, t, mat, width, plateT, g, ngov, libre, lpan, 30);
+                    var cands = HeightCandidates(s, r, t, mat, width, plateT, g, ngov, lin, lout, 30);
                     if (cands.Any(a => Math.Abs(a.H - hh[g]) < 0.1)) continue;
                     var next = cands.FirstOrDefault(a => a.H >= hh[g] - 0.1);
                     if (next != null) { hh[g] = next.H; changed = true; }
@@ -236,7 +236,7 @@ public static class Designer
                 gr.Length = mems.Sum(m => m.Length);
                 gr.NmaxT = Math.Max(0, mems.Max(m => r.N[m.Id]));
                 gr.NmaxC = Math.Min(0, mems.Min(m => r.N[m.Id]));
-                var demands = Demands(t, g, ngov, libre, lpan, r.Active);
+                var demands = Demands(t, g, ngov, lin, lout, r.Active);
 
                 if (steel)
                 {
@@ -266,7 +266,7 @@ public static class Designer
                             r.Eta[d.Member] = Math.Max(r.Eta[d.Member], 1.01);
                     }
                     gr.Volume = width * hh[g] * 1e-6 * gr.Length;
-                    gr.Alternatives = HeightAlternatives(s, r, t, mat, width, plateT, g, ngov, libre, lpan);
+                    gr.Alternatives = HeightAlternatives(s, r, t, mat, width, plateT, g, ngov, lin, lout);
                 }
                 gr.Eta = mems.Max(m => r.Eta[m.Id]);
             }
@@ -372,17 +372,17 @@ public static class Designer
         double[] sw, double swFactor, bool[] tOnly)
     {
         int nc = t.Nodes.Count;
-        var load = new double[nc];
-        var L = new double[nc];
-        for (int i = 0; i < nc; i++) L[i] = -line * trib[i];
+        var fx = new double[nc];
+        var fy = new double[nc];
+        for (int i = 0; i < nc; i++) fy[i] = -line * trib[i];
         foreach (var m in t.Members)
         {
             // Self-weight goes to the end nodes: g·L/2 per member
             double half = sw[m.Id] * m.Length * swFactor / 2.0;
-            L[m.A] -= half;
-            L[m.B] -= half;
+            fy[m.A] -= half;
+            fy[m.B] -= half;
         }
-        return Solver2D.Solve(t, EA, load, L, tOnly.Any(x => x) ? tOnly : null);
+        return Solver2D.Solve(t, EA, fx, fy, tOnly.Any(x => x) ? tOnly : null);
     }
 
     private static void Governing(TrussTopology t, SolveResult s2, SolveResult s1, bool steel,
@@ -488,9 +488,9 @@ public static class Designer
             else
             {
                 if (TryTimberOverride(s, g, out _)) continue;
-                double hGut = TimberDesign.Heights(s.TimberGrade).FirstOrDefault(x => x > hh[g] + 0.1
+                double hNext = TimberDesign.Heights(s.TimberGrade).FirstOrDefault(x => x > hh[g] + 0.1
                                                                                       && x <= 4 * r.TimberWidthWork + 0.1);
-                if (hGut > 0) { hh[g] = hGut; changed = true; }
+                if (hNext > 0) { hh[g] = hNext; changed = true; }
             }
         }
         return changed;

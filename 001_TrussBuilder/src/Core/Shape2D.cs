@@ -196,11 +196,11 @@ public sealed class SectionShape
     }
 
     /// <summary>Rectangular hollow section: outer width × outer height, wall thickness t, rounded corners.</summary>
-    public static SectionShape RectTube(double wOut, double hIn, double t)
+    public static SectionShape RectTube(double wOut, double hOut, double t)
     {
         var shape = new SectionShape
         {
-            Loops = { RoundedRect(wOut, hIn, 1.5 * t, false), RoundedRect(wOut - 2 * t, hIn - 2 * t, 1.0 * t, true) }
+            Loops = { RoundedRect(wOut, hOut, 1.5 * t, false), RoundedRect(wOut - 2 * t, hOut - 2 * t, 1.0 * t, true) }
         };
         shape.UpdateBounds(); return shape;
     }

@@ -76,8 +76,8 @@ public static class SpaceDesigner
         r.N = sol.N; r.NGov = sol.N;
         r.Eta = new double[ne];
         r.SelfWeightKN = SelfWeight(t, sec).Sum();
-        double uplift = 0; for (int n = 0; n < nn; n++) uplift += t.Trib[n] * r.QdLine;
-        r.RA = uplift + 1.35 * r.SelfWeightKN; r.RB = 0;
+        double areaLoad = 0; for (int n = 0; n < nn; n++) areaLoad += t.Trib[n] * r.QdLine;
+        r.RA = areaLoad + 1.35 * r.SelfWeightKN; r.RB = 0;
 
         // Stabe pro Gruppe
         for (int g = 0; g < 4; g++)
@@ -164,10 +164,10 @@ public static class SpaceDesigner
 
     static SolveResult3D SolveCase(SpaceTopology t, SteelSection[] sec, double area, double swFactor)
     {
-        var E = t.Members.Select(m => SteelMat.E * sec[(int)m.Group].P.A / 1000.0).ToArray();
+        var EA = t.Members.Select(m => SteelMat.E * sec[(int)m.Group].P.A / 1000.0).ToArray();
         var sw = SelfWeight(t, sec);
         var Q = new double[t.Nodes.Count];
         for (int n = 0; n < Q.Length; n++) Q[n] = -area * t.Trib[n] - swFactor * sw[n];
-        return Solver3D.Solve(t, E, Q);
+        return Solver3D.Solve(t, EA, Q);
     }
 }

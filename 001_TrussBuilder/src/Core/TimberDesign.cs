@@ -80,7 +80,7 @@ public static class TimberDesign
             t1 = (b - plateClear) / 2;
         DowelJoint? best = null, smallest = null;
         // dowel steel fu,k = 360 N/mm².
-        const double plateFu = 360;
+        const double dowelFu = 360;
         foreach (var d in DowelDiameters)
         {
             if (t1 < 2.5 * d) continue;
@@ -92,18 +92,18 @@ public static class TimberDesign
             int maxRows = (int)System.Math.Floor((h - 2 * a4) / a2 + 1e-9) + 1;
             maxRows = System.Math.Max(1, System.Math.Min(maxRows, 10));
             double fh1 = FhAlpha(m.RhoK, d, alphaRad);   // embedment strength at grain angle
-            double fvOnePlane;
+            double fvDowel;
             if (plates == 2)
             {
                 double mK = 108 * System.Math.Pow(d, 2.6);
-                double fvCentral = FvRkCentralPlate(fh1, t1, d, plateFu);
+                double fvCentral = FvRkCentralPlate(fh1, t1, d, dowelFu);
                 double a1Out = 1.15 * System.Math.Sqrt(2 * mK * fh1 * d);
                 double fvOuter = System.Math.Min(0.5 * fh1 * t2 * d, a1Out);   // sym: 0.5·fh·t2·d ≤ 1.15·√(2·Mk·fh·d)
-                fvOnePlane = 2 * fvCentral + 2 * fvOuter;   // central(2) + outer(2), per dowel Fv,Rk
+                fvDowel = 2 * fvCentral + 2 * fvOuter;   // central(2) + outer(2), per dowel Fv,Rk
             }
             else
-                fvOnePlane = 2 * FvRkCentralPlate(fh1, t1, d, plateFu);   // 2 shear planes; Fv,Rk is per dowel per EC5 §8.2.3
-            double fvd = kmod * fvOnePlane / TimberMat.GammaM;
+                fvDowel = 2 * FvRkCentralPlate(fh1, t1, d, dowelFu);   // 2 shear planes; Fv,Rk is per dowel per EC5 §8.2.3
+            double fvd = kmod * fvDowel / TimberMat.GammaM;
             double kser = 2 * plates * 2 * System.Math.Pow(m.RhoMean, 1.5) * d / 23;
             DowelJoint? rowBest = null;
             for (int c = 1; c <= maxCols; c++)
