@@ -678,8 +678,8 @@ public sealed class GeometryBuilder
         // Clamp length: plate plus both flanges.
         int a = bar.Nodes[0], b = bar.Nodes[bar.Nodes.Count - 1];
         var axis = Unit(P[b] - P[a]);
-        var outer = Unit(PN[a] + PN[b]);
-        var up = UpFor(axis, outer);
+        var n = Unit(PN[a] + PN[b]);
+        var up = UpFor(axis, n);
         double clampMm = (tp + 2 * tg) / mm;
         int def = BoltDef(j.BoltD, clampMm);
         for (int i = 0; i < j.Bolts; i++)
@@ -834,21 +834,21 @@ public sealed class GeometryBuilder
         string name = string.Format(CultureInfo.InvariantCulture, "TrussBuilder_Bolt_M{0:0}_K{1:0}", d, clampMm);
         var existing = doc.InstanceDefinitions.Find(name);
         if (existing != null) return existing.Index;
-        double dRod = 0.85 * d * mm, rank = d / 2 * mm;
+        double rHead = 0.85 * d * mm, rShank = d / 2 * mm;
         double tHead = 0.65 * d * mm, zb = -clampMm * mm / 2, zt = clampMm * mm / 2, tCap = 0.5 * d * mm;
         var prof = new Polyline(new[] {
-            new Point3d(0, 0, zb - tHead), new Point3d(dRod, 0, zb - tHead), new Point3d(dRod, 0, zb),   // head
-            new Point3d(rank, 0, zb),
-            new Point3d(rank, 0, zt),      // shank
-            new Point3d(dRod, 0, zt),      // nut
-            new Point3d(dRod, 0, zt + tHead),
-            new Point3d(rank, 0, zt + tHead),
-            new Point3d(rank, 0, zt + tHead + tCap),
+            new Point3d(0, 0, zb - tHead), new Point3d(rHead, 0, zb - tHead), new Point3d(rHead, 0, zb),   // head
+            new Point3d(rShank, 0, zb),
+            new Point3d(rShank, 0, zt),      // shank
+            new Point3d(rHead, 0, zt),      // nut
+            new Point3d(rHead, 0, zt + tHead),
+            new Point3d(rShank, 0, zt + tHead),
+            new Point3d(rShank, 0, zt + tHead + tCap),
             new Point3d(0, 0, zt + tHead + tCap) });
         var srf = RevSurface.Create(prof.ToPolylineCurve(), new Line(Point3d.Origin, new Point3d(0, 0, 1)));
         Brep body = srf != null ? Brep.CreateFromRevSurface(srf, false, false) : null;
         if (body == null || !body.IsValid)
-            body = new Cylinder(new Circle(new Plane(new Point3d(0, 0, zb - tHead), Vector3d.ZAxis), rank), zt - zb + 2 * tHead).ToBrep(true, true);
+            body = new Cylinder(new Circle(new Plane(new Point3d(0, 0, zb - tHead), Vector3d.ZAxis), rShank), zt - zb + 2 * tHead).ToBrep(true, true);
         var atts = new Rhino.DocObjects.ObjectAttributes { ColorSource = Rhino.DocObjects.ObjectColorSource.ColorFromParent };
         return doc.InstanceDefinitions.Add(name, Loc.T("Bolt", "Schraube"),
             Point3d.Origin, new GeometryBase[] { body }, new Rhino.DocObjects.ObjectAttributes[] { atts });

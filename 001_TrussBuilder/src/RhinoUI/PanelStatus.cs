@@ -192,9 +192,9 @@ namespace TrussBuilder.RhinoUI
             bool steel = s.Material == MaterialKind.Steel;
             double depDen = steel ? 15 : 12;           // depth range l/depDen – l/depMin
             double depMin = steel ? 10 : 8;
-            double panelT = steel ? 12 : 10;           // suggested depth l/panelT
-            double panelN = horN / panelT;
-            int panels = Math.Max(2, (int)Math.Round(horN / panelN));
+            double depSug = steel ? 12 : 10;           // suggested depth l/depSug
+            double depth = horN / depSug;
+            int panels = Math.Max(2, (int)Math.Round(horN / depth));
             if (panels % 2 == 1) panels++;
             panels = Math.Max(2, Math.Min(60, panels));
 
@@ -204,7 +204,7 @@ namespace TrussBuilder.RhinoUI
             return new StatusLine(
                 span + " → " + (steel ? "steel" : "timber") +
                 " truss: depth " + F(horN / depDen, 2) + "–" + M(horN / depMin) + " (l/" + depDen + "–l/" + depMin + ")" +
-                ", suggested " + M(panelN) + " with " + panels + " panels of " + M(horN / panels) + ".",
+                ", suggested " + M(depth) + " with " + panels + " panels of " + M(horN / panels) + ".",
                 Tone.Ok);
         }
 
