@@ -14,8 +14,10 @@ namespace TrussBuilder.Core
     {
         public int Id;
         public double X, Y, Z;
-        public bool Top;        public bool Support;
-        public bool FixX, FixY;    }
+        public bool Top;
+        public bool Support;
+        public bool FixX, FixY;
+    }
 
     public sealed class SMember
     {
@@ -25,7 +27,7 @@ namespace TrussBuilder.Core
         public double Length;
     }
 
-        public sealed class SpaceTopology
+    public sealed class SpaceTopology
     {
         public List<SNode> Nodes = new List<SNode>();
         public List<SMember> Members = new List<SMember>();
@@ -35,7 +37,7 @@ namespace TrussBuilder.Core
         public double[] Trib;
 
         public IEnumerable<SMember> MembersAt(int n) => Members.Where(m => m.A == n || m.B == n);
-        }
+    }
 
     public static class SpaceBuilder
     {
