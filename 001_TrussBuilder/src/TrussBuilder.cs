@@ -129,9 +129,9 @@ namespace TrussBuilder
             double upTime = 0;
             try { upTime = (DateTime.Now - System.Diagnostics.Process.GetCurrentProcess().StartTime).TotalSeconds; }
             catch { upTime = 0; }
-            bool update = upTime > 60;
+            bool restart = upTime > 60;
             string verb = string.IsNullOrEmpty(last) ? "installed" : "updated";
-            string message = update
+            string message = restart
                 ? "TrussBuilder " + current + " (Keystone) was " + verb + " successfully.\n\n" +
                   "Please restart Rhino once to finish the installation.\n\n" +
                   "After the restart: type TrussBuilder (truss along a curve) or TrussBuilderSpaceFrame."
