@@ -440,9 +440,9 @@ public sealed class GeometryBuilder
                 // Sharper angle: besides the bisector, cut square to the flatter
                 // of the two axes so the end doesn't run far past the node.
                 Vector3d cutDir = Math.Abs(bodyDir.Z) <= Math.Abs(oUnit.Z) ? bodyDir : oUnit;
-                double cosO = Math.Max(0.15, Math.Sin(oAng));
+                double sinO = Math.Max(0.15, Math.Sin(oAng));
                 double len = Math.Min(3.0 * Math.Max(depth, depthO),
-                                      Math.Max(depth, depthO) / 2 / cosO + 20 * mm);
+                                      Math.Max(depth, depthO) / 2 / sinO + 20 * mm);
                 cuts.Add(new Plane(P[node], bis));
                 cuts.Add(new Plane(P[node] - cutDir * len, -cutDir));
                 double cosC = Math.Max(0.2, Math.Abs(bodyDir * cutDir));
